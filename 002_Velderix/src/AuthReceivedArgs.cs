@@ -1,0 +1,9 @@
+namespace Velderix
+{
+    public class AuthReceivedArgs
+    {
+        public string RefreshToken { get; set; }
+
+        public string EventLocation { get; set; }
+    }
+}
