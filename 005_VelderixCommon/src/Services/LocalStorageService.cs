@@ -9,6 +9,7 @@ namespace Velderix.Common.Services
     public interface ILocalStorageService
     {
         Task<T> GetAsync<T>(string name);
+        Task<T> GetFreshAsync<T>(string name);
         Task SetAsync<T>(string name, T value);
         Task DeleteAsync(string oName);
         void Clear();
@@ -17,17 +18,28 @@ namespace Velderix.Common.Services
     public class LocalStorageService : ILocalStorageService
     {
         private ConcurrentDictionary<string, string> _list;
-        static string fileName => Path.Combine(Consts.AppDataFolder, "settings.json");
+        private readonly string fileName;
+        private readonly object fileLock = new object();
 
-        public LocalStorageService()
+        public LocalStorageService() : this(Path.Combine(Consts.AppDataFolder, "settings.json"))
+        {
+        }
+
+        public LocalStorageService(string filePath)
+        {
+            fileName = filePath;
+            Load();
+        }
+
+        void Load()
         {
             try
             {
                 if (File.Exists(fileName))
                 {
                     // Each value is kept as its own JSON string, so the file is a JSON object of
-                    // JSON texts. A missing, unreadable or malformed file leaves _list null and
-                    // starts empty.
+                    // JSON texts. A missing, unreadable or malformed file leaves _list as it was:
+                    // empty on the first load, the values already read on a later one.
                     _list = JsonConvert.DeserializeObject<ConcurrentDictionary<string, string>>(File.ReadAllText(fileName));
                 }
             }
@@ -58,6 +70,16 @@ namespace Velderix.Common.Services
             return default(T);
         }
 
+        /// <summary>
+        /// Reads the file again first, so a value that another process (the program or the Office
+        /// add-in) wrote after this instance loaded is seen.
+        /// </summary>
+        public Task<T> GetFreshAsync<T>(string name)
+        {
+            Load();
+            return GetAsync<T>(name);
+        }
+
         public async Task SetAsync<T>(string name, T value)
         {
             var json = JsonConvert.SerializeObject(value);
@@ -75,12 +97,19 @@ namespace Velderix.Common.Services
 
         public async Task DeleteAsync(string name)
         {
-
+            if (_list.TryRemove(name, out _))
+            {
+                Save();
+            }
         }
 
         void Save()
         {
-            File.WriteAllText(fileName, JsonConvert.SerializeObject(_list));
+            lock (fileLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                File.WriteAllText(fileName, JsonConvert.SerializeObject(_list));
+            }
         }
 
         public void Clear()
