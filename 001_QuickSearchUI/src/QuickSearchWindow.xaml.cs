@@ -262,7 +262,7 @@ namespace QuickSearchUI
 
                 // A missing runtime only shows a message and returns. Any other initialization
                 // failure shows an error and exits the application with code 1.
-                if (wex.FailureReason == WebViewHostFailureReason.WebView2RuntimeNotInstalled)
+                if (wex.FailureReason == WebViewHostFailureReason.RuntimeNotFound)
                 {
                     Logger.Error(wex);
                     Halt("It seems that Microsoft WebView 2 component was uninstalled from your system. Please reinstall Velderix.");
@@ -919,6 +919,7 @@ namespace QuickSearchUI
 
         public void UpdateLayout2()
         {
+            TooltipsStrings.Instance.UpdateTooltips();
         }
 
         public void HideWindow()
