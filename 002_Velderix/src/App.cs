@@ -16,6 +16,7 @@ using Velderix.Resources;
 using Velderix.Common.Services;
 using Velderix.Common.Helpers;
 using Velderix.Helpers;
+using Velderix.Services;
 
 namespace Velderix
 {

@@ -771,7 +771,7 @@ namespace Velderix
                 if(ex.InnerException != null)
                     Logger.Error(ex.InnerException);
                 
-                if (ex.FailureReason == WebViewHostFailureReason.RuntimeNotInstalled)
+                if (ex.FailureReason == WebViewHostFailureReason.RuntimeNotFound)
                 {
                     Logger.Error(ex);
                     // Halt shows the message modally and then exits without asking for
@@ -1113,6 +1113,8 @@ namespace Velderix
         private async void ApiDeleteQuickSearchExclusions(string app, string oSuccess, string oError)
         {
             _qSAvailabilityHelper.ExcludeUnsupportedApp(app);
+            if (!String.IsNullOrEmpty(oSuccess))
+                await _webViewHost.InvokeScriptAsync(oSuccess);
         }
         private async void ApiGetQuickSearchExclusions(string onSuccess, string onError)
         {
@@ -1850,8 +1852,9 @@ namespace Velderix
             }
             
             // Gives the page up to a second to handle its quit call before the tray icon and quick
-            // search are torn down.
-            _webViewHost.InvokeScriptAsync("velderixQuit").Wait(1000);
+            // search are torn down. A page that never loaded (Halt) has nothing to tell.
+            if (_webViewHost?.IsInitialized == true)
+                _webViewHost.InvokeScriptAsync("velderixQuit").Wait(1000);
             notifyIcon.Visible = false;
             notifyIcon.Dispose();
 

@@ -1,4 +1,5 @@
 using NLog;
+using Shared.Common.Services;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -37,6 +38,8 @@ namespace Velderix.Services
       [DllImport("user32.dll", ExactSpelling = true, CharSet = CharSet.Auto)]
       public static extern short GetKeyState(int keyCode);
 
+      public const int WM_HOTKEY = 0x0312;
+
       private const int WH_KEYBOARD_LL = 13;
       private const int WH_KEYDOWN = 0x100;
       private const int WM_SYSKEYDOWN = 0x104;
@@ -55,6 +58,7 @@ namespace Velderix.Services
 
       private readonly Window _wnd;
       private readonly int _doublePressDelayMs;
+      private readonly IHotkeyService _hotkeyService;
 
       private Keys _hookedKey;
       private KeyModifiers _hookedKeyMods;
@@ -74,6 +78,16 @@ namespace Velderix.Services
 
          // Kept in _proc so the delegate outlives every SetWindowsHookEx call made with it.
          _proc = HookProc;
+      }
+
+      /// <summary>
+      /// Installs the keyboard hook at once and hands each key-down to the hotkey service, which
+      /// decides whether a hotkey fires.
+      /// </summary>
+      public HotKeyManager(Window wndHost, IHotkeyService hotkeyService) : this(wndHost, 0)
+      {
+         _hotkeyService = hotkeyService;
+         _hHook = SetWindowsHookEx(WH_KEYBOARD_LL, _proc, LoadLibrary("User32"), 0);
       }
 
       internal void SetHook(Keys k, KeyModifiers mods, Keys? k2, KeyModifiers? mods2)
@@ -129,6 +143,11 @@ namespace Velderix.Services
             Keys key = (Keys)Marshal.ReadInt32(lParam);
 
             KeyModifiers m = GetModifiers(key);
+            // A hotkey the service fires is swallowed; its handler already runs off this thread.
+            if (_hotkeyService?.KeyDown((int)key, (int)m) == true)
+            {
+               return (IntPtr)1;
+            }
             bool handle = false;
             // The second combination counts only within _doublePressDelayMs of the first; the
             // state is cleared so a third press starts over.

@@ -40,7 +40,7 @@ namespace Velderix.Services
       public static bool IsHotkeyMessage(int m)
       {
          // Only the message id is compared, so any message with that id is accepted.
-         return m == HotkeyManager.WM_HOTKEY;
+         return m == HotKeyManager.WM_HOTKEY;
       }
    }
 }
