@@ -68,7 +68,7 @@ namespace Velderix.OfficeAddin.Control {
             get { return NLog.LogManager.GetCurrentClassLogger(); }
         }
 
-        internal static Shared.Common.Services.ILocalStorageService LocalStorage =>
+        internal static Velderix.Common.Services.ILocalStorageService LocalStorage =>
             Velderix.App.LocalStorage;
 
         private long WMSenderId => WMSender.GetSenderId(this);
@@ -283,7 +283,7 @@ namespace Velderix.OfficeAddin.Control {
                 if (e.InnerException != null) {
                     Logger.Error(e.InnerException);
                 }
-                if (e.FailureReason == WebViewHostFailureReason.CoreWebView2NotFound) {
+                if (e.FailureReason == WebViewHostFailureReason.RuntimeNotFound) {
                     Logger.Error<WebViewHostInitializationException>(e);
                     Halt("It seems that Microsoft WebView 2 component was uninstalled from your system. Please reinstall Velderix.");
                     return;
@@ -540,9 +540,9 @@ namespace Velderix.OfficeAddin.Control {
                 foreach (JObject item in data) {
                     if (!await ApiReplaceRangeItem(item, onError, data.Count > 1))
                         return;
-                    if (!string.IsNullOrEmpty(onSuccess))
-                        await _webViewHost.InvokeScriptAsync(onSuccess);
                 }
+                if (!string.IsNullOrEmpty(onSuccess))
+                    await _webViewHost.InvokeScriptAsync(onSuccess);
             }
             finally {
                 if (officeAppInfo.IsOffice2010OrLater)
@@ -1071,6 +1071,7 @@ namespace Velderix.OfficeAddin.Control {
                 else {
                     sel.Slide?.Select();
                 }
+                onSelectionChangedEventEnabled.OnNext(true);
                 return true;
             }
             onSelectionChangedEventEnabled.OnNext(true);
@@ -1181,7 +1182,7 @@ namespace Velderix.OfficeAddin.Control {
                 var prevRange = rangeIndex + 1 < RangesList.Count ? RangesList[rangeIndex + 1] : null;
                 var nextRange = rangeIndex > 0 ? RangesList[rangeIndex - 1] : null;
                 string suggestion;
-                _cache.TryGetValue(range.Text, out suggestion);
+                _cache.TryGetValue(range.Text ?? "", out suggestion);
                 var response = new
                 {
                     id = range.Id,
@@ -1511,6 +1512,7 @@ namespace Velderix.OfficeAddin.Control {
         bool SpeakTextInternal(SpeakTextModes mode, string text, string voiceName, int? rate, out string error) {
             error = null;
             _SpeakTextLastIndex = null;
+            _SpeakTextRangeLast = null;
             _SpeakTextMode = mode;
             if (rate.HasValue) {
                 _synth.Rate = (rate.Value - 3) * 2;

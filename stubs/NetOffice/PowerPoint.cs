@@ -1,0 +1,319 @@
+// Stand-in for NetOffice.PowerPointApi (see Core.cs): a presentation of slides, whose shapes hold a
+// text frame or a table of cell shapes. Text ranges are 1-based positions in their text frame.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using NetOffice.Exceptions;
+using NetOffice.OfficeApi.Enums;
+using NetOffice.PowerPointApi.Enums;
+
+namespace NetOffice.PowerPointApi.Enums
+{
+    public enum PpSelectionType
+    {
+        ppSelectionNone = 0,
+        ppSelectionSlides = 1,
+        ppSelectionShapes = 2,
+        ppSelectionText = 3
+    }
+}
+
+namespace NetOffice.PowerPointApi
+{
+    public class Application : COMObject
+    {
+        public DocumentWindow ActiveWindow { get; } = new DocumentWindow();
+    }
+
+    public class DocumentWindow : COMObject
+    {
+        public Selection Selection { get; } = new Selection();
+    }
+
+    public class Selection : COMObject
+    {
+        private TextRange _textRange;
+        private Shape _shape;
+
+        public PpSelectionType Type { get; private set; } = PpSelectionType.ppSelectionNone;
+
+        /// <summary>
+        /// The selected text, or the whole text of the selected shape.
+        /// </summary>
+        public TextRange TextRange
+        {
+            get
+            {
+                if (Type == PpSelectionType.ppSelectionText)
+                {
+                    return _textRange;
+                }
+                if (Type == PpSelectionType.ppSelectionShapes && _shape.HasTextFrame == MsoTriState.msoTrue)
+                {
+                    return _shape.TextFrame.TextRange;
+                }
+                throw new PropertyGetCOMException("Nothing appropriate is currently selected.");
+            }
+        }
+
+        internal void Set(PpSelectionType type, TextRange textRange = null, Shape shape = null)
+        {
+            Type = type;
+            _textRange = textRange;
+            _shape = shape;
+        }
+    }
+
+    public class Presentation : COMObject
+    {
+        public Presentation(params Slide[] slides)
+        {
+            Slides = new Slides(slides);
+            foreach (var slide in slides)
+            {
+                slide.Presentation = this;
+            }
+        }
+
+        public Slides Slides { get; }
+
+        public Application Application { get; } = new Application();
+
+        public MsoTriState ReadOnly { get; set; } = MsoTriState.msoFalse;
+    }
+
+    public class Slides : COMObject, IEnumerable<Slide>
+    {
+        private readonly List<Slide> _slides;
+
+        internal Slides(IEnumerable<Slide> slides)
+        {
+            _slides = slides.ToList();
+        }
+
+        public IEnumerator<Slide> GetEnumerator() => _slides.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Slide : COMObject
+    {
+        public Slide(params Shape[] shapes)
+        {
+            Shapes = new Shapes(shapes);
+            foreach (var shape in shapes)
+            {
+                shape.SetSlide(this);
+            }
+        }
+
+        internal Presentation Presentation { get; set; }
+
+        public Shapes Shapes { get; }
+
+        public void Select()
+        {
+            Presentation.Application.ActiveWindow.Selection.Set(PpSelectionType.ppSelectionSlides);
+        }
+    }
+
+    public class Shapes : COMObject, IEnumerable<Shape>
+    {
+        private readonly List<Shape> _shapes;
+
+        internal Shapes(IEnumerable<Shape> shapes)
+        {
+            _shapes = shapes.ToList();
+        }
+
+        public IEnumerator<Shape> GetEnumerator() => _shapes.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Shape : COMObject
+    {
+        /// <summary>
+        /// A text box; "\r" separates its paragraphs.
+        /// </summary>
+        public Shape(string text)
+        {
+            TextFrame = new TextFrame(this, text);
+        }
+
+        public Shape(Table table)
+        {
+            Table = table;
+        }
+
+        public MsoTriState HasTextFrame => TextFrame != null ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+
+        public TextFrame TextFrame { get; }
+
+        public MsoTriState HasTable => Table != null ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+
+        public Table Table { get; }
+
+        /// <summary>
+        /// The slide; a table cell's shape has its table's slide.
+        /// </summary>
+        public object Parent { get; private set; }
+
+        internal void SetSlide(Slide slide)
+        {
+            Parent = slide;
+            foreach (var cell in Table?.Rows.SelectMany(row => row.Cells) ?? Enumerable.Empty<Cell>())
+            {
+                cell.Shape.SetSlide(slide);
+            }
+        }
+
+        public void Select()
+        {
+            ((Slide)Parent).Presentation.Application.ActiveWindow.Selection.Set(PpSelectionType.ppSelectionShapes, shape: this);
+        }
+    }
+
+    public class TextFrame : COMObject
+    {
+        internal string text;
+
+        internal TextFrame(Shape parent, string text)
+        {
+            Parent = parent;
+            this.text = text;
+        }
+
+        public object Parent { get; }
+
+        public MsoTriState HasText => text.Length > 0 ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+
+        public TextRange TextRange => new TextRange(this, 1, text.Length);
+    }
+
+    /// <summary>
+    /// A stretch of a text frame's text. Enumerating it gives the sentences or words it was
+    /// split into (Sentences(), Words()), else itself.
+    /// </summary>
+    public class TextRange : COMObject, IEnumerable<object>
+    {
+        private readonly TextFrame _frame;
+        private readonly List<TextRange> _items;
+
+        internal TextRange(TextFrame frame, int start, int length, List<TextRange> items = null)
+        {
+            _frame = frame;
+            Start = start;
+            Length = length;
+            _items = items;
+        }
+
+        public int Start { get; }
+
+        public int Length { get; private set; }
+
+        public object Parent => _frame;
+
+        /// <summary>
+        /// Setting it replaces the text; the range then covers the new text.
+        /// </summary>
+        public string Text
+        {
+            get => _frame.text.Substring(Start - 1, Length);
+            set
+            {
+                _frame.text = _frame.text.Substring(0, Start - 1) + value + _frame.text.Substring(Start - 1 + Length);
+                Length = value.Length;
+            }
+        }
+
+        /// <summary>
+        /// The characters from start (1-based, in this range) on.
+        /// </summary>
+        public TextRange Characters(object start, object length)
+        {
+            return new TextRange(_frame, Start + (int)start - 1, (int)length);
+        }
+
+        public TextRange Sentences() => Split(TextUnits.Sentences(Text));
+
+        public TextRange Words() => Split(TextUnits.Words(Text));
+
+        public void Select()
+        {
+            var shape = (Shape)_frame.Parent;
+            ((Slide)shape.Parent).Presentation.Application.ActiveWindow.Selection.Set(PpSelectionType.ppSelectionText, this);
+        }
+
+        private TextRange Split(IEnumerable<Tuple<int, int>> units)
+        {
+            return new TextRange(_frame, Start, Length, units.Select(x => new TextRange(_frame, Start + x.Item1, x.Item2 - x.Item1)).ToList());
+        }
+
+        public IEnumerator<object> GetEnumerator() => (_items ?? new List<TextRange> { this }).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Table : COMObject
+    {
+        /// <summary>
+        /// A table of these rows of cell texts.
+        /// </summary>
+        public Table(params string[][] rows)
+        {
+            Rows = new Rows(rows.Select(cells => new Row(new CellRange(cells.Select(text => new Cell(new Shape(text)))))));
+        }
+
+        public Rows Rows { get; }
+    }
+
+    public class Rows : COMObject, IEnumerable<Row>
+    {
+        private readonly List<Row> _rows;
+
+        internal Rows(IEnumerable<Row> rows)
+        {
+            _rows = rows.ToList();
+        }
+
+        public IEnumerator<Row> GetEnumerator() => _rows.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Row : COMObject
+    {
+        internal Row(CellRange cells)
+        {
+            Cells = cells;
+        }
+
+        public CellRange Cells { get; }
+    }
+
+    public class CellRange : COMObject, IEnumerable<Cell>
+    {
+        private readonly List<Cell> _cells;
+
+        internal CellRange(IEnumerable<Cell> cells)
+        {
+            _cells = cells.ToList();
+        }
+
+        public IEnumerator<Cell> GetEnumerator() => _cells.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Cell : COMObject
+    {
+        internal Cell(Shape shape)
+        {
+            Shape = shape;
+        }
+
+        public Shape Shape { get; }
+    }
+}
