@@ -1,10 +1,8 @@
 using NetOffice.OfficeApi.Enums;
 using NetOffice.WordApi.Enums;
 
-namespace Velderix.OfficeAddin.Control
-{
-    public partial class Container
-    {
+namespace Velderix.OfficeAddin.Control {
+    public partial class Container {
         /// <summary>
         /// The document can't be edited: a protected or read-only Word document (an Outlook
         /// message in the reading pane is protected), or a read-only presentation.

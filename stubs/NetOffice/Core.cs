@@ -3,7 +3,9 @@
 // helpers call. Word documents are text with live ranges; PowerPoint presentations are slides of
 // shapes with text frames and tables.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace NetOffice
@@ -13,6 +15,20 @@ namespace NetOffice
         public virtual void Dispose()
         {
         }
+    }
+
+    public class COMObjectCollection<T> : COMObject, IEnumerable<T>
+    {
+        internal readonly List<T> items;
+
+        internal COMObjectCollection(IEnumerable<T> items)
+        {
+            this.items = items.ToList();
+        }
+
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>

@@ -83,18 +83,11 @@ namespace NetOffice.PowerPointApi
         public MsoTriState ReadOnly { get; set; } = MsoTriState.msoFalse;
     }
 
-    public class Slides : COMObject, IEnumerable<Slide>
+    public class Slides : COMObjectCollection<Slide>
     {
-        private readonly List<Slide> _slides;
-
-        internal Slides(IEnumerable<Slide> slides)
+        internal Slides(IEnumerable<Slide> items) : base(items)
         {
-            _slides = slides.ToList();
         }
-
-        public IEnumerator<Slide> GetEnumerator() => _slides.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Slide : COMObject
@@ -118,18 +111,11 @@ namespace NetOffice.PowerPointApi
         }
     }
 
-    public class Shapes : COMObject, IEnumerable<Shape>
+    public class Shapes : COMObjectCollection<Shape>
     {
-        private readonly List<Shape> _shapes;
-
-        internal Shapes(IEnumerable<Shape> shapes)
+        internal Shapes(IEnumerable<Shape> items) : base(items)
         {
-            _shapes = shapes.ToList();
         }
-
-        public IEnumerator<Shape> GetEnumerator() => _shapes.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Shape : COMObject
@@ -269,18 +255,11 @@ namespace NetOffice.PowerPointApi
         public Rows Rows { get; }
     }
 
-    public class Rows : COMObject, IEnumerable<Row>
+    public class Rows : COMObjectCollection<Row>
     {
-        private readonly List<Row> _rows;
-
-        internal Rows(IEnumerable<Row> rows)
+        internal Rows(IEnumerable<Row> items) : base(items)
         {
-            _rows = rows.ToList();
         }
-
-        public IEnumerator<Row> GetEnumerator() => _rows.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Row : COMObject
@@ -293,18 +272,11 @@ namespace NetOffice.PowerPointApi
         public CellRange Cells { get; }
     }
 
-    public class CellRange : COMObject, IEnumerable<Cell>
+    public class CellRange : COMObjectCollection<Cell>
     {
-        private readonly List<Cell> _cells;
-
-        internal CellRange(IEnumerable<Cell> cells)
+        internal CellRange(IEnumerable<Cell> items) : base(items)
         {
-            _cells = cells.ToList();
         }
-
-        public IEnumerator<Cell> GetEnumerator() => _cells.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Cell : COMObject

@@ -1,7 +1,6 @@
 // Stand-in for NetOffice.WordApi (see Core.cs): a document is its text, paragraphs end with "\r",
 // and every range is live, so an edit moves the ranges after it, as in Word.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -73,7 +72,7 @@ namespace NetOffice.WordApi
             Windows = new Windows();
             if (withWindow)
             {
-                Windows.Add(new Window(this));
+                Windows.items.Add(new Window(this));
             }
         }
 
@@ -137,11 +136,13 @@ namespace NetOffice.WordApi
         }
     }
 
-    public class Windows : COMObject, IEnumerable<Window>
+    public class Windows : COMObjectCollection<Window>
     {
-        private readonly List<Window> _windows = new List<Window>();
+        internal Windows() : base(Enumerable.Empty<Window>())
+        {
+        }
 
-        public int Count => _windows.Count;
+        public int Count => items.Count;
 
         /// <summary>
         /// 1-based.
@@ -151,19 +152,13 @@ namespace NetOffice.WordApi
             get
             {
                 var i = (int)index;
-                if (i < 1 || i > _windows.Count)
+                if (i < 1 || i > items.Count)
                 {
                     throw new PropertyGetCOMException("The requested member of the collection does not exist.");
                 }
-                return _windows[i - 1];
+                return items[i - 1];
             }
         }
-
-        internal void Add(Window window) => _windows.Add(window);
-
-        public IEnumerator<Window> GetEnumerator() => _windows.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Window : COMObject
@@ -373,22 +368,15 @@ namespace NetOffice.WordApi
         }
     }
 
-    public class Paragraphs : COMObject, IEnumerable<Paragraph>
+    public class Paragraphs : COMObjectCollection<Paragraph>
     {
-        private readonly List<Paragraph> _paragraphs;
-
-        internal Paragraphs(IEnumerable<Paragraph> paragraphs)
+        internal Paragraphs(IEnumerable<Paragraph> paragraphs) : base(paragraphs)
         {
-            _paragraphs = paragraphs.ToList();
         }
 
-        public int Count => _paragraphs.Count;
+        public int Count => items.Count;
 
-        public Paragraph this[int index] => _paragraphs[index - 1];
-
-        public IEnumerator<Paragraph> GetEnumerator() => _paragraphs.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public Paragraph this[int index] => items[index - 1];
     }
 
     public class Paragraph : COMObject
@@ -418,13 +406,11 @@ namespace NetOffice.WordApi
         public Range this[int index] => _sentences[index - 1];
     }
 
-    public class TablesOfContents : COMObject, IEnumerable<TableOfContents>
+    public class TablesOfContents : COMObjectCollection<TableOfContents>
     {
-        private readonly List<TableOfContents> _tables = new List<TableOfContents>();
-
-        public IEnumerator<TableOfContents> GetEnumerator() => _tables.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal TablesOfContents() : base(Enumerable.Empty<TableOfContents>())
+        {
+        }
     }
 
     public class TableOfContents : COMObject
@@ -437,35 +423,29 @@ namespace NetOffice.WordApi
         public Range Range { get; }
     }
 
-    public class Hyperlinks : COMObject, IEnumerable<Hyperlink>
+    public class Hyperlinks : COMObjectCollection<Hyperlink>
     {
         private readonly Range _range;
-        private readonly List<Hyperlink> _hyperlinks;
 
-        internal Hyperlinks(Range range, IEnumerable<Hyperlink> hyperlinks)
+        internal Hyperlinks(Range range, IEnumerable<Hyperlink> hyperlinks) : base(hyperlinks)
         {
             _range = range;
-            _hyperlinks = hyperlinks.ToList();
         }
 
-        public int Count => _hyperlinks.Count;
+        public int Count => items.Count;
 
         /// <summary>
         /// 1-based.
         /// </summary>
-        public Hyperlink this[object index] => _hyperlinks[(int)index - 1];
+        public Hyperlink this[object index] => items[(int)index - 1];
 
         public Hyperlink Add(object anchor, object address)
         {
             var link = new Hyperlink(((Range)anchor).Duplicate, (string)address);
             _range.Document.hyperlinks.Add(link);
-            _hyperlinks.Add(link);
+            items.Add(link);
             return link;
         }
-
-        public IEnumerator<Hyperlink> GetEnumerator() => _hyperlinks.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Hyperlink : COMObject
@@ -490,26 +470,19 @@ namespace NetOffice.WordApi
         }
     }
 
-    public class Comments : COMObject, IEnumerable<Comment>
+    public class Comments : COMObjectCollection<Comment>
     {
-        private readonly List<Comment> _comments;
-
-        internal Comments(IEnumerable<Comment> comments)
+        internal Comments(IEnumerable<Comment> comments) : base(comments)
         {
-            _comments = comments.ToList();
         }
 
         public Comment Add(Range range, object text)
         {
             var comment = new Comment(range.Duplicate, Document.CommentText((string)text));
             range.Document.comments.Add(comment);
-            _comments.Add(comment);
+            items.Add(comment);
             return comment;
         }
-
-        public IEnumerator<Comment> GetEnumerator() => _comments.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Comment : COMObject

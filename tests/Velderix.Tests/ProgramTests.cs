@@ -26,7 +26,7 @@ namespace Velderix.Tests
         [InlineData("Das ist der Text, den ich nicht mit der Maus markiert habe.", "de", true)]
         [InlineData("Это текст, который вы выделили в другом окне.", "ru", false)]
         [InlineData("これは別のウィンドウで選択したテキストです。", "ja", false)]
-        public async void DetectedLanguageAndWhetherTheWriterSupportsIt(string text, string language, bool writer)
+        public async System.Threading.Tasks.Task DetectedLanguageAndWhetherTheWriterSupportsIt(string text, string language, bool writer)
         {
             var detected = await LangDetection.DetectLanguage(text);
 

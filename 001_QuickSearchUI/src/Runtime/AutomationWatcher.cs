@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Automation.Text;
@@ -179,11 +178,7 @@ namespace QuickSearchRuntime.Services
             }));
         }
 
-        private static bool IsOwnWindow(NativeMethods.POINT point)
-        {
-            NativeMethods.GetWindowThreadProcessId(NativeMethods.WindowFromPoint(point), out var processId);
-            return processId == Process.GetCurrentProcess().Id;
-        }
+        private static bool IsOwnWindow(NativeMethods.POINT point) => NativeMethods.IsOwnWindow(NativeMethods.WindowFromPoint(point));
 
         /// <summary>
         /// Runs on a pool thread after a drag or a double click.

@@ -129,6 +129,17 @@ namespace QuickSearchRuntime.Services
         [DllImport("kernel32.dll")]
         private static extern bool GlobalUnlock(IntPtr hMem);
 
+        private static readonly uint OwnProcessId = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+
+        /// <summary>
+        /// A window of this program (the icon, the popup, the main window).
+        /// </summary>
+        public static bool IsOwnWindow(IntPtr hWnd)
+        {
+            GetWindowThreadProcessId(hWnd, out var processId);
+            return processId == OwnProcessId;
+        }
+
         public static string GetWindowTitle(IntPtr hWnd)
         {
             var text = new StringBuilder(512);

@@ -166,11 +166,11 @@ namespace QuickSearchRuntime.Services
         private QuickSearchData FromForegroundWindow()
         {
             var hwnd = NativeMethods.GetForegroundWindow();
-            NativeMethods.GetWindowThreadProcessId(hwnd, out var processId);
-            if (processId == Process.GetCurrentProcess().Id)
+            if (NativeMethods.IsOwnWindow(hwnd))
             {
                 return null;
             }
+            NativeMethods.GetWindowThreadProcessId(hwnd, out var processId);
             var mouse = GetMousePosition() ?? System.Drawing.Point.Empty;
             var data = new QuickSearchData
             {

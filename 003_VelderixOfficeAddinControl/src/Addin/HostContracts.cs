@@ -1,13 +1,11 @@
 using System;
 using Velderix.OfficeAddin.Helpers;
 
-namespace Velderix.Addin
-{
+namespace Velderix.Addin {
     /// <summary>
     /// What the Office add-in tells the control about its host program.
     /// </summary>
-    public interface IOfficeApplicationInfo
-    {
+    public interface IOfficeApplicationInfo {
         /// <summary>
         /// Exactly one of IsWord, IsOutlook and IsPowerPoint is true.
         /// </summary>
@@ -24,8 +22,7 @@ namespace Velderix.Addin
     /// <summary>
     /// The Office window that holds the control's task pane.
     /// </summary>
-    public interface IOfficeWindow
-    {
+    public interface IOfficeWindow {
         /// <summary>
         /// The control's sender id, so the add-in ignores the control's own broadcasts.
         /// </summary>
@@ -43,8 +40,7 @@ namespace Velderix.Addin
         DocumentEndSearchType DocumentEndSearchType { get; }
     }
 
-    public enum AddInRibbonCommands
-    {
+    public enum AddInRibbonCommands {
         Show,
         Settings,
         Correct
@@ -54,15 +50,12 @@ namespace Velderix.Addin
     /// The document the task pane works on: a Word document (or an Outlook item's editor), or a
     /// PowerPoint presentation.
     /// </summary>
-    public class OfficeDocument
-    {
-        public OfficeDocument(NetOffice.WordApi.Document document)
-        {
+    public class OfficeDocument {
+        public OfficeDocument(NetOffice.WordApi.Document document) {
             AsWordDocument = document;
         }
 
-        public OfficeDocument(NetOffice.PowerPointApi.Presentation presentation)
-        {
+        public OfficeDocument(NetOffice.PowerPointApi.Presentation presentation) {
             AsPowerPointPresentation = presentation;
         }
 
@@ -74,15 +67,12 @@ namespace Velderix.Addin
     /// <summary>
     /// A selection change in a window of the host program.
     /// </summary>
-    public class OfficeSelection
-    {
-        public OfficeSelection(NetOffice.WordApi.Selection selection)
-        {
+    public class OfficeSelection {
+        public OfficeSelection(NetOffice.WordApi.Selection selection) {
             AsWordDocumentSelection = selection;
         }
 
-        public OfficeSelection(NetOffice.PowerPointApi.Selection selection)
-        {
+        public OfficeSelection(NetOffice.PowerPointApi.Selection selection) {
             AsPowerPointPresentationSelection = selection;
         }
 
@@ -96,10 +86,8 @@ namespace Velderix.Addin
     /// <summary>
     /// The host program's events the control follows, as the add-in hands them in.
     /// </summary>
-    public class HostApplicationEvents
-    {
-        public HostApplicationEvents(IObservable<OfficeSelection> windowSelectionChanged)
-        {
+    public class HostApplicationEvents {
+        public HostApplicationEvents(IObservable<OfficeSelection> windowSelectionChanged) {
             WindowSelectionChanged = windowSelectionChanged;
         }
 

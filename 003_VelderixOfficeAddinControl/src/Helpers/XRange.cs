@@ -2,25 +2,21 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-namespace Velderix.OfficeAddin.Helpers
-{
+namespace Velderix.OfficeAddin.Helpers {
     /// <summary>
     /// One sentence of a Word document or a PowerPoint text frame. Text is what it held when it
     /// was read (trimmed of spaces, paragraph and cell marks); Start and End follow the document.
     /// </summary>
-    public class XRange : IDisposable
-    {
+    public class XRange : IDisposable {
         private static readonly char[] trimChars = "\r\n\v\t\a\f \u00A0".ToCharArray();
         private XRange _textOnly;
 
-        public XRange(NetOffice.WordApi.Range range)
-        {
+        public XRange(NetOffice.WordApi.Range range) {
             Range = range;
             Snapshot();
         }
 
-        public XRange(NetOffice.PowerPointApi.TextRange textRange)
-        {
+        public XRange(NetOffice.PowerPointApi.TextRange textRange) {
             TextRange = textRange;
             Snapshot();
         }
@@ -59,16 +55,12 @@ namespace Velderix.OfficeAddin.Helpers
         /// <summary>
         /// The text was edited since it was read.
         /// </summary>
-        public bool HasChanges
-        {
-            get
-            {
-                try
-                {
+        public bool HasChanges {
+            get {
+                try {
                     return !Deleted && ReadRawText().Trim(trimChars) != Text;
                 }
-                catch (COMException)
-                {
+                catch (COMException) {
                     return false;
                 }
             }
@@ -77,16 +69,12 @@ namespace Velderix.OfficeAddin.Helpers
         /// <summary>
         /// The sentence is gone from the document.
         /// </summary>
-        public bool Deleted
-        {
-            get
-            {
-                try
-                {
+        public bool Deleted {
+            get {
+                try {
                     return Length == 0 && !string.IsNullOrEmpty(RawText);
                 }
-                catch (COMException)
-                {
+                catch (COMException) {
                     return true;
                 }
             }
@@ -96,10 +84,8 @@ namespace Velderix.OfficeAddin.Helpers
         /// The sentence under a cursor (at its start, or inside it), or one a selection overlaps;
         /// in PowerPoint, in the same shape.
         /// </summary>
-        public bool InSelection(XRange selection)
-        {
-            if (!IsWord && selection.Shape != Shape)
-            {
+        public bool InSelection(XRange selection) {
+            if (!IsWord && selection.Shape != Shape) {
                 return false;
             }
             return selection.Length == 0
@@ -110,39 +96,32 @@ namespace Velderix.OfficeAddin.Helpers
         /// <summary>
         /// The text between this sentence's leading and trailing spaces and marks.
         /// </summary>
-        public string RestoreTextFormatting(string text)
-        {
+        public string RestoreTextFormatting(string text) {
             return Leading(RawText) + text + Trailing(RawText);
         }
 
         /// <summary>
         /// After the sentence was replaced: its text is read again.
         /// </summary>
-        public void ApplyChanges()
-        {
+        public void ApplyChanges() {
             Snapshot();
         }
 
         /// <summary>
         /// The sentence without its leading and trailing spaces and marks, for highlighting.
         /// </summary>
-        public XRange GetRangeTextOnly
-        {
-            get
-            {
-                if (_textOnly == null)
-                {
+        public XRange GetRangeTextOnly {
+            get {
+                if (_textOnly == null) {
                     var raw = RawText ?? "";
                     var lead = Leading(raw).Length;
                     var length = Math.Max(0, raw.Length - lead - Trailing(raw).Length);
-                    if (IsWord)
-                    {
+                    if (IsWord) {
                         var range = Range.Duplicate;
                         range.SetRange(Start + lead, Start + lead + length);
                         _textOnly = new XRange(range);
                     }
-                    else
-                    {
+                    else {
                         _textOnly = new XRange(TextRange.Characters(lead + 1, length));
                     }
                 }
@@ -150,36 +129,29 @@ namespace Velderix.OfficeAddin.Helpers
             }
         }
 
-        public void Select()
-        {
-            if (IsWord)
-            {
+        public void Select() {
+            if (IsWord) {
                 Range.Select();
             }
-            else
-            {
+            else {
                 TextRange.Select();
             }
         }
 
-        public void Dispose()
-        {
+        public void Dispose() {
             Range?.Dispose();
             TextRange?.Dispose();
         }
 
         private string ReadRawText() => IsWord ? Range.Text : TextRange.Text;
 
-        private void Snapshot()
-        {
+        private void Snapshot() {
             _textOnly = null;
-            try
-            {
+            try {
                 RawText = ReadRawText() ?? "";
                 Text = RawText.Trim(trimChars);
             }
-            catch (COMException)
-            {
+            catch (COMException) {
                 RawText = Text = null;
             }
         }

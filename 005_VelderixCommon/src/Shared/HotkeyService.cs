@@ -121,34 +121,36 @@ namespace Shared.Common.Services
         public bool KeyDown(int virtualKey, int modifiers)
         {
             var now = DateTime.Now;
-            var standard = GetEntry(VelderixHotkeys.Standard);
-            if (standard.Enabled && standard.Key != null)
-            {
-                // Standard is a double press: Ctrl+C, then the combination within the delay. The
-                // second press is swallowed and clears the state, so a third starts over.
-                if (_lastCopy != null && (now - _lastCopy.Value).TotalMilliseconds < _doublePressDelayMs &&
-                    virtualKey == standard.Key && modifiers == standard.Modifiers)
-                {
-                    _lastCopy = null;
-                    return Fire(VelderixHotkeys.Standard, standard);
-                }
-                if (virtualKey == VkC && modifiers == ModControl)
-                {
-                    _lastCopy = now;
-                    return false;
-                }
-            }
-
-            KeyValuePair<VelderixHotkeys, Entry>[] others;
             lock (_table)
             {
-                others = _table.Where(x => x.Key != VelderixHotkeys.Standard).ToArray();
-            }
-            foreach (var item in others)
-            {
-                if (item.Value.Enabled && item.Value.Key == virtualKey && item.Value.Modifiers == modifiers)
+                foreach (var item in _table)
                 {
-                    return Fire(item.Key, item.Value);
+                    var entry = item.Value;
+                    if (!entry.Enabled || entry.Key == null)
+                    {
+                        continue;
+                    }
+                    if (item.Key != VelderixHotkeys.Standard)
+                    {
+                        if (entry.Key == virtualKey && entry.Modifiers == modifiers)
+                        {
+                            return Fire(item.Key, entry);
+                        }
+                        continue;
+                    }
+
+                    // Standard is a double press: Ctrl+C, then the combination within the delay.
+                    // The second press is swallowed and clears the state, so a third starts over.
+                    if (_lastCopy != null && (now - _lastCopy.Value).TotalMilliseconds < _doublePressDelayMs &&
+                        virtualKey == entry.Key && modifiers == entry.Modifiers)
+                    {
+                        _lastCopy = null;
+                        return Fire(item.Key, entry);
+                    }
+                    if (virtualKey == VkC && modifiers == ModControl)
+                    {
+                        _lastCopy = now;
+                    }
                 }
             }
             return false;
