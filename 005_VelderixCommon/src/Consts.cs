@@ -16,10 +16,10 @@ namespace Velderix.Common
         public static string AppDataFolder => UserAppDataFolder;
 
         /// <summary>
-        /// The Velderix install folder: the folder of this assembly, also when the Office add-in
-        /// loads it inside an Office program.
+        /// The Velderix install folder: the folder this assembly was loaded from, also when the
+        /// Office add-in loads it inside an Office program from a shadow copy.
         /// </summary>
-        public static readonly string AppExeFolder = Path.GetDirectoryName(typeof(Consts).Assembly.Location);
+        public static readonly string AppExeFolder = Path.GetDirectoryName(new Uri(typeof(Consts).Assembly.CodeBase).LocalPath);
 
         public const string WebView2UserDataFolder = "WebView2";
 

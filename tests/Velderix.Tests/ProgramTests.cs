@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.IO;
 using System.Resources.Extensions;
 using System.Linq;
 using System.Reflection;
+using Velderix.Common;
 using Velderix.Resources;
 using Velderix.Services;
 using Xunit;
@@ -46,6 +48,19 @@ namespace Velderix.Tests
             var update = Updater.FindUpdate(feed, new Version(1, 1, 0, 0));
 
             Assert.Equal(offered, update != null);
+        }
+
+        [Fact]
+        public void SettingsPointAtTheStandInPagesAndFeed()
+        {
+            foreach (var page in new[] { AppConfig.RunAppPath, AppConfig.PopupRunAppPath })
+            {
+                Assert.EndsWith("index.html", page);
+                Assert.True(File.Exists(Path.Combine(Consts.AppExeFolder, page)), page);
+            }
+            var feed = File.ReadAllText(Path.Combine(Consts.AppExeFolder, AppConfig.UpdateFeedUrl));
+            Assert.Null(Updater.FindUpdate(feed, typeof(Updater).Assembly.GetName().Version));
+            Assert.NotNull(Updater.FindUpdate(feed, new Version(0, 9)));
         }
 
         [Fact]
