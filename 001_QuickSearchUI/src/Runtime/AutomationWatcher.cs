@@ -26,7 +26,7 @@ namespace QuickSearchRuntime.Services
         private NativeMethods.POINT _lastUpPoint;
         private DateTime _lastUp;
         private bool _byDoubleClick;
-        private bool _skipSelectionChange;
+        private DateTime _skipSelectionsUntil;
         private TextPatternRange _selection;
 
         public AutomationWatcher(SelectionSource selectionSource, IQuickSearchUiService uiService, QuickSearchModuleOptions options)
@@ -79,11 +79,12 @@ namespace QuickSearchRuntime.Services
         }
 
         /// <summary>
-        /// The next selection is the add-in's own (it highlights or replaces a sentence): no icon.
+        /// The selection about to change is the add-in's own (it highlights or replaces a sentence):
+        /// no icon for a selection that ends in the next second.
         /// </summary>
         public void SkipSelectionChange()
         {
-            _skipSelectionChange = true;
+            _skipSelectionsUntil = DateTime.Now.AddSeconds(1);
         }
 
         /// <summary>
@@ -185,12 +186,7 @@ namespace QuickSearchRuntime.Services
         /// </summary>
         private void OnSelectionFinished()
         {
-            if (_skipSelectionChange)
-            {
-                _skipSelectionChange = false;
-                return;
-            }
-            if (_options.ShutdownHandle?.WaitOne(0) == true)
+            if (DateTime.Now < _skipSelectionsUntil || _options.ShutdownHandle?.WaitOne(0) == true)
             {
                 return;
             }
