@@ -129,7 +129,8 @@ namespace QuickSearchRuntime.Services
 
         private IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam)
         {
-            if (code >= 0)
+            // Only the left button matters; every mouse move passes through here too.
+            if (code >= 0 && (wParam == (IntPtr)NativeMethods.WM_LBUTTONDOWN || wParam == (IntPtr)NativeMethods.WM_LBUTTONUP))
             {
                 var info = (NativeMethods.MSLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(NativeMethods.MSLLHOOKSTRUCT));
                 if (wParam == (IntPtr)NativeMethods.WM_LBUTTONDOWN)
@@ -137,7 +138,7 @@ namespace QuickSearchRuntime.Services
                     _downPoint = info.pt;
                     OnMouseDown(info.pt);
                 }
-                else if (wParam == (IntPtr)NativeMethods.WM_LBUTTONUP)
+                else
                 {
                     var now = DateTime.Now;
                     var isDrag = Math.Abs(info.pt.X - _downPoint.X) > DragDistance || Math.Abs(info.pt.Y - _downPoint.Y) > DragDistance;
