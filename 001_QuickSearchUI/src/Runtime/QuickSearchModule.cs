@@ -66,7 +66,7 @@ namespace QuickSearchRuntime.Services
             Window.ShellService = options.ShellService;
         }
 
-        public QSAvailabilityHelper QSAvailabilityHelper { get; private set; }
+        public QSAvailabilityHelper QSAvailabilityHelper => _watcher.AvailabilityHelper;
 
         public IAutomationWatcher AutomationWatcher => _watcher;
 
@@ -87,7 +87,6 @@ namespace QuickSearchRuntime.Services
         /// </summary>
         public void Initialize(QSAvailabilityHelper availabilityHelper)
         {
-            QSAvailabilityHelper = availabilityHelper;
             Window.QuickSearchAvailabilityHelper = availabilityHelper;
             _watcher.AvailabilityHelper = availabilityHelper;
 
