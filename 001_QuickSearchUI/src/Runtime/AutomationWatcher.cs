@@ -9,7 +9,7 @@ namespace QuickSearchRuntime.Services
     /// <summary>
     /// Watches the mouse with a low-level hook: a drag or a double click in another program is
     /// followed by a look at its selection, and the icon is shown next to it; a click elsewhere
-    /// hides the icon and the Edge alert.
+    /// hides the icon, the Edge alert and the popup.
     /// </summary>
     internal sealed class AutomationWatcher : IAutomationWatcher
     {
@@ -158,8 +158,8 @@ namespace QuickSearchRuntime.Services
         }
 
         /// <summary>
-        /// A click outside this program's windows ends the selection: the icon and the Edge alert
-        /// go. The hook must return quickly, so the work is queued.
+        /// A click outside this program's windows ends the selection: the icon, the Edge alert and
+        /// the popup (unless it is sticky) go. The hook must return quickly, so the work is queued.
         /// </summary>
         private void OnMouseDown(NativeMethods.POINT point)
         {
@@ -177,10 +177,18 @@ namespace QuickSearchRuntime.Services
                 {
                     _options.HideEdgeAlert?.Invoke();
                 }
+                if (CurrentQuickSearchData.QSMode != QSModes.Sticky && _uiService.IsWindowVisible)
+                {
+                    _uiService.HideWindow();
+                }
             }));
         }
 
-        private static bool IsOwnWindow(NativeMethods.POINT point) => NativeMethods.IsOwnWindow(NativeMethods.WindowFromPoint(point));
+        /// <summary>
+        /// The root window counts: the popup's page is a child window of the browser's process.
+        /// </summary>
+        private static bool IsOwnWindow(NativeMethods.POINT point) =>
+            NativeMethods.IsOwnWindow(NativeMethods.GetAncestor(NativeMethods.WindowFromPoint(point), NativeMethods.GA_ROOT));
 
         /// <summary>
         /// Runs on a pool thread after a drag or a double click.
@@ -197,9 +205,17 @@ namespace QuickSearchRuntime.Services
             {
                 return;
             }
+            SetCurrentSelection(data, selection);
+            _uiService.ShowIcon(data.IsSelectionReadOnly);
+        }
+
+        /// <summary>
+        /// The data and the range it was read from, which SelectCurrentRange moves.
+        /// </summary>
+        internal void SetCurrentSelection(QuickSearchData data, TextPatternRange selection)
+        {
             _selection = selection;
             CurrentQuickSearchData = data;
-            _uiService.ShowIcon(data.IsSelectionReadOnly);
         }
     }
 }

@@ -15,6 +15,7 @@ namespace QuickSearchRuntime.Services
         public const int WM_LBUTTONUP = 0x0202;
         public const uint SWP_NOACTIVATE = 0x0010;
         public const uint MONITOR_DEFAULTTONEAREST = 2;
+        public const uint GA_ROOT = 2;
         private const uint CF_UNICODETEXT = 13;
         private const uint GMEM_MOVEABLE = 0x0002;
         private const uint KEYEVENTF_KEYUP = 0x0002;
@@ -77,6 +78,9 @@ namespace QuickSearchRuntime.Services
 
         [DllImport("user32.dll")]
         public static extern IntPtr WindowFromPoint(POINT point);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetAncestor(IntPtr hWnd, uint flags);
 
         [DllImport("user32.dll")]
         public static extern IntPtr GetForegroundWindow();

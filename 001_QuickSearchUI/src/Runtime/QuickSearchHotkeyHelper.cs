@@ -28,7 +28,7 @@ namespace QuickSearchRuntime.Services
         /// </summary>
         public void HotKeyPressed(Dispatcher dispatcher)
         {
-            var data = _selectionSource.GetTextSelection(true);
+            var data = _selectionSource.GetTextSelection(true, out var selection);
             if (data == null)
             {
                 dispatcher.Invoke(async () =>
@@ -49,7 +49,7 @@ namespace QuickSearchRuntime.Services
             }
 
             data.QSSource = QSSources.QSSource_Hotkey;
-            _watcher.CurrentQuickSearchData = data;
+            _watcher.SetCurrentSelection(data, selection);
             dispatcher.Invoke(() => _icon.ActivateTranslation(false, QSModes.Shortcut));
         }
     }

@@ -57,9 +57,19 @@ namespace QuickSearchRuntime.Services
         /// The foreground program's selection; its text is the clipboard's as it is (useClipboard),
         /// or copied from the program. Null when there is no text.
         /// </summary>
-        public QuickSearchData GetTextSelection(bool useClipboard)
+        public QuickSearchData GetTextSelection(bool useClipboard) => GetTextSelection(useClipboard, out _);
+
+        /// <summary>
+        /// The same, with the range its data was read from; null when it has none.
+        /// </summary>
+        public QuickSearchData GetTextSelection(bool useClipboard, out TextPatternRange selection)
         {
-            var data = ReadSelection(out _) ?? FromForegroundWindow() ?? new QuickSearchData();
+            var data = ReadSelection(out selection);
+            if (data == null)
+            {
+                selection = null;
+            }
+            data = data ?? FromForegroundWindow() ?? new QuickSearchData();
             var text = useClipboard ? NativeMethods.GetClipboardText() : CopySelection();
             if (!string.IsNullOrEmpty(text))
             {
