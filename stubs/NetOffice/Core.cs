@@ -32,6 +32,17 @@ namespace NetOffice
     }
 
     /// <summary>
+    /// Where a live range's position goes when [start, end) is replaced by text of the given length:
+    /// a position before the edit stays, one after it moves by the change in length, and one inside
+    /// it goes to the edit's start (a range's start) or to the end of the new text (a range's end).
+    /// </summary>
+    internal static class Edits
+    {
+        public static int Map(int position, bool isStart, int start, int end, int length) =>
+            position <= start ? position : position >= end ? position + length - (end - start) : isStart ? start : start + length;
+    }
+
+    /// <summary>
     /// Sentences and words of a text, as Office splits them: a sentence ends after . ! or ? and
     /// the spaces that follow, or after a paragraph mark; a word is a run of letters or digits with
     /// its trailing spaces, and each other character is a word of its own.

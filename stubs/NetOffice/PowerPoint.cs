@@ -164,6 +164,7 @@ namespace NetOffice.PowerPointApi
     public class TextFrame : COMObject
     {
         internal string text;
+        private readonly List<WeakReference<TextRange>> _ranges = new List<WeakReference<TextRange>>();
 
         internal TextFrame(Shape parent, string text)
         {
@@ -176,6 +177,28 @@ namespace NetOffice.PowerPointApi
         public MsoTriState HasText => text.Length > 0 ? MsoTriState.msoTrue : MsoTriState.msoFalse;
 
         public TextRange TextRange => new TextRange(this, 1, text.Length);
+
+        internal void Track(TextRange range)
+        {
+            _ranges.Add(new WeakReference<TextRange>(range));
+        }
+
+        /// <summary>
+        /// Replaces the text from start (1-based) up to end and moves the live ranges (Edits.Map).
+        /// </summary>
+        internal void Replace(int start, int end, string value)
+        {
+            text = text.Substring(0, start - 1) + value + text.Substring(end - 1);
+            _ranges.RemoveAll(x => !x.TryGetTarget(out _));
+            foreach (var reference in _ranges)
+            {
+                if (reference.TryGetTarget(out var range))
+                {
+                    var rangeStart = Edits.Map(range.Start, true, start, end, value.Length);
+                    range.Set(rangeStart, Edits.Map(range.Start + range.Length, false, start, end, value.Length) - rangeStart);
+                }
+            }
+        }
     }
 
     /// <summary>
@@ -190,28 +213,39 @@ namespace NetOffice.PowerPointApi
         internal TextRange(TextFrame frame, int start, int length, List<TextRange> items = null)
         {
             _frame = frame;
-            Start = start;
-            Length = length;
+            Set(start, length);
             _items = items;
+            frame.Track(this);
         }
 
-        public int Start { get; }
+        public int Start { get; private set; }
 
         public int Length { get; private set; }
 
         public object Parent => _frame;
 
         /// <summary>
-        /// Setting it replaces the text; the range then covers the new text.
+        /// Setting it replaces the text, keeping the range's closing paragraph mark; the range then
+        /// covers the new text. The other ranges of the frame follow the edit.
         /// </summary>
         public string Text
         {
             get => _frame.text.Substring(Start - 1, Length);
             set
             {
-                _frame.text = _frame.text.Substring(0, Start - 1) + value + _frame.text.Substring(Start - 1 + Length);
+                if (Text.EndsWith("\r") && !value.EndsWith("\r"))
+                {
+                    value += "\r";
+                }
+                _frame.Replace(Start, Start + Length, value);
                 Length = value.Length;
             }
+        }
+
+        internal void Set(int start, int length)
+        {
+            Start = start;
+            Length = length;
         }
 
         /// <summary>

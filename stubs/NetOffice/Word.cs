@@ -115,15 +115,12 @@ namespace NetOffice.WordApi
         }
 
         /// <summary>
-        /// Replaces [start, end) and moves the live ranges: a position before the edit stays, one
-        /// after it moves by the change in length, and one inside it goes to the edit's start (a
-        /// range's start) or to the end of the new text (a range's end).
+        /// Replaces [start, end) and moves the live ranges (Edits.Map).
         /// </summary>
         internal void Replace(int start, int end, string text)
         {
             _text.Remove(start, end - start).Insert(start, text);
-            int Map(int position, bool isStart) =>
-                position <= start ? position : position >= end ? position + text.Length - (end - start) : isStart ? start : start + text.Length;
+            int Map(int position, bool isStart) => Edits.Map(position, isStart, start, end, text.Length);
 
             _ranges.RemoveAll(x => !x.TryGetTarget(out _));
             foreach (var reference in _ranges)
@@ -231,7 +228,8 @@ namespace NetOffice.WordApi
         }
 
         /// <summary>
-        /// Setting it replaces the range's text; the range then covers the new text.
+        /// Setting it replaces the range's text, with the other ranges' hyperlinks and comments
+        /// wholly inside it; the range then covers the new text.
         /// </summary>
         public string Text
         {
@@ -239,6 +237,8 @@ namespace NetOffice.WordApi
             set
             {
                 var start = _start;
+                _document.hyperlinks.RemoveAll(x => x.Range != this && x.Range.InRange(this));
+                _document.comments.RemoveAll(x => x.Scope != this && x.Scope.InRange(this));
                 _document.Replace(_start, _end, value ?? "");
                 SetRange(start, start + (value ?? "").Length);
             }
