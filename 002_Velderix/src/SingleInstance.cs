@@ -71,10 +71,13 @@ namespace Microsoft.Shell
             try
             {
                 using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out))
-                using (var writer = new StreamWriter(client))
                 {
+                    // The writer comes after Connect: disposing it flushes, which an unconnected pipe refuses.
                     client.Connect(5000);
-                    writer.Write(JsonConvert.SerializeObject(args));
+                    using (var writer = new StreamWriter(client))
+                    {
+                        writer.Write(JsonConvert.SerializeObject(args));
+                    }
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is TimeoutException)

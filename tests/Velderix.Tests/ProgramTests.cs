@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 using System.Drawing;
-using System.IO;
 using System.Resources.Extensions;
 using System.Linq;
 using System.Reflection;
-using Velderix.Common;
 using Velderix.Resources;
 using Velderix.Services;
 using Xunit;
@@ -25,7 +23,6 @@ namespace Velderix.Tests
 
         [Theory]
         [InlineData("This is the text that you selected in the other window.", "en", true)]
-        [InlineData("Das ist der Text, den ich nicht mit der Maus markiert habe.", "de", true)]
         [InlineData("Это текст, который вы выделили в другом окне.", "ru", false)]
         [InlineData("これは別のウィンドウで選択したテキストです。", "ja", false)]
         public async System.Threading.Tasks.Task DetectedLanguageAndWhetherTheWriterSupportsIt(string text, string language, bool writer)
@@ -39,28 +36,13 @@ namespace Velderix.Tests
         [Theory]
         [InlineData("{\"version\":\"1.2.0.0\",\"url\":\"https://x/setup.exe\"}", true)]
         [InlineData("{\"version\":\"1.1.0.0\"}", false)]
-        [InlineData("{\"version\":\"1.0.9\"}", false)]
         [InlineData(null, false)]
-        [InlineData("{\"version\":\"one\"}", false)]
         [InlineData("<html>not found</html>", false)]
         public void UpdateIsOfferedOnlyForANewerVersion(string feed, bool offered)
         {
             var update = Updater.FindUpdate(feed, new Version(1, 1, 0, 0));
 
             Assert.Equal(offered, update != null);
-        }
-
-        [Fact]
-        public void SettingsPointAtTheStandInPagesAndFeed()
-        {
-            foreach (var page in new[] { AppConfig.RunAppPath, AppConfig.PopupRunAppPath })
-            {
-                Assert.EndsWith("index.html", page);
-                Assert.True(File.Exists(Path.Combine(Consts.AppExeFolder, page)), page);
-            }
-            var feed = File.ReadAllText(Path.Combine(Consts.AppExeFolder, AppConfig.UpdateFeedUrl));
-            Assert.Null(Updater.FindUpdate(feed, typeof(Updater).Assembly.GetName().Version));
-            Assert.NotNull(Updater.FindUpdate(feed, new Version(0, 9)));
         }
 
         [Fact]

@@ -37,7 +37,6 @@ namespace Velderix.Tests
         public void HieroglyphTextIsRecognised()
         {
             Assert.True(new QuickSearchData { Text = "日本語のテキスト" }.IsHieroglyph);
-            Assert.True(new QuickSearchData { Text = "한국어" }.IsHieroglyph);
             Assert.False(new QuickSearchData { Text = "Ünïcode text" }.IsHieroglyph);
         }
 

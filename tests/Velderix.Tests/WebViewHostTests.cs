@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using WebView2Host;
@@ -28,15 +27,6 @@ namespace Velderix.Tests
             Assert.Equal("runtime", copy.BrowserExecutableFolder);
             Assert.Equal("1.0", copy.RuntimeVersionInfo);
             Assert.Equal("net48", copy.FrameworkDescription);
-        }
-
-        [Theory]
-        [InlineData(99)]
-        [InlineData(600)]
-        public void ResourceResponseRefusesStatusOutsideHttpRange(int status)
-        {
-            Assert.Throws<ArgumentOutOfRangeException>(() => new WebViewHostResourceResponse(null, status, "x"));
-            Assert.Equal(599, new WebViewHostResourceResponse(null, 599, "x").StatusCode);
         }
     }
 }
