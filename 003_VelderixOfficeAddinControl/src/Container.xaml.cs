@@ -130,6 +130,8 @@ namespace Velderix.OfficeAddin.Control {
             _cts.Cancel();
             contentReadyEvent?.Dispose();
             contentReadyEvent = null;
+            _synth?.Dispose();
+            _wmListener?.DestroyHandle();
             try {
                 _webViewHost?.Dispose();
                 _webViewHost = null;
@@ -187,8 +189,8 @@ namespace Velderix.OfficeAddin.Control {
         void InitEvents() {
             selectionChangedEventEnabledFlag = true;
             onSelectionChangedEventEnabled
+                .Throttle(TimeSpan.FromMilliseconds(500))
                 .Where(x => x)
-                .Delay(TimeSpan.FromMilliseconds(500))
                 .Subscribe(enabled => {
                     this.selectionChangedEventEnabledFlag = true;
                 });
@@ -253,17 +255,17 @@ namespace Velderix.OfficeAddin.Control {
                 null :
                 Path.Combine(Consts.AppExeFolder, Consts.WebView2InstallFolder);
             string userDataFolder = Path.Combine(Consts.UserAppDataFolder, Consts.WebView2AddinUserDataFolder);
+            var source = GetWebViewSource(AppConfig.RunAppPath);
             _webViewHost?.Dispose();
             _webViewHost = new WebViewHost(
                 new WebViewHostOptions {
                     BrowserExecutableFolder = browserExecutableFolder,
                     UserDataFolder = userDataFolder,
-                    AdditionalBrowserArguments = " --disable-web-security",
-                    Source = GetWebViewSource(AppConfig.RunAppPath),
+                    Source = source,
                     OpenDevToolsWindow = AppConfig.OpenDevTools,
                     DisableDefaultContextMenus = true,
                     InjectDefaultHostScripts = false,
-                    IsNavigationAllowed = uri => uri is not null && uri.EndsWith("index.html"),
+                    IsNavigationAllowed = uri => uri is not null && uri.EndsWith("index.html") && uri.IsSameOrigin(source),
                     OnNavigationCompletedAsync = () => {
                         _ = VelderixNotifySettingsUpdated(uiLanguage);
                         _ = RefreshToken();
@@ -423,7 +425,9 @@ namespace Velderix.OfficeAddin.Control {
                     officeWindow.WMSenderId = WMSenderId;
                     WMSender.SendMessage(WMSenderId, Common.Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.SwitchActiveAddinMode);
                 }
-                catch (Exception) {
+                catch (Exception e) {
+                    await OnApiException(e, onError);
+                    return;
                 }
                 if (!string.IsNullOrEmpty(onSuccess))
                     await _webViewHost.InvokeScriptAsync(onSuccess);
@@ -741,6 +745,7 @@ namespace Velderix.OfficeAddin.Control {
                 this.onSelectionChangedEventEnabled.OnNext(true);
             }
             catch (Exception e) {
+                this.onSelectionChangedEventEnabled.OnNext(true);
                 await OnApiException(e, onError);
                 return false;
             }
@@ -1256,7 +1261,7 @@ namespace Velderix.OfficeAddin.Control {
             try {
                 var args = data.ToObject<ApiSendmailArgs>();
                 await Task.Factory.StartNew(() => {
-                    Process.Start($"mailto:{args.address}?subject={args.subject}&body={args.message}");
+                    Process.Start($"mailto:{Uri.EscapeDataString(args.address ?? "").Replace("%40", "@")}?subject={Uri.EscapeDataString(args.subject ?? "")}&body={Uri.EscapeDataString(args.message ?? "")}")?.Dispose();
                 });
                 if (!string.IsNullOrEmpty(onSuccess))
                     await _webViewHost.InvokeScriptAsync(onSuccess);
@@ -1488,7 +1493,7 @@ namespace Velderix.OfficeAddin.Control {
                                     find.ClearFormatting();
                                     find.Text = e.Text;
                                     find.Forward = true;
-                                    if (!find.Execute()) {
+                                    if (!find.Execute() && _SpeakTextRangeLast != null) {
                                         range.Start = _SpeakTextRangeLast.Start;
                                         find.Execute();
                                     }
@@ -1672,6 +1677,7 @@ namespace Velderix.OfficeAddin.Control {
 
 
         async Task OnVelderixException(Exception ex) {
+            Logger.Error(ex);
         }
 
 
@@ -1818,13 +1824,16 @@ namespace Velderix.OfficeAddin.Control {
                 catch (System.Exception e) {
                     Logger.Error($"Cannot open Url: {e.Message}");
                 }
+                finally {
+                    p.Dispose();
+                }
             });
         }
 
 
         async Task OpenFile(String path) {
             await Task.Factory.StartNew(() => {
-                Process.Start(path);
+                Process.Start(path)?.Dispose();
             });
         }
 

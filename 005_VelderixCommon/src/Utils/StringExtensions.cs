@@ -32,5 +32,14 @@ namespace Velderix.Common.Utils
                 .Select(pair => new KeyValuePair<string, string>(Uri.UnescapeDataString(pair[0]), pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : string.Empty))
                 .ToList();
         }
+
+        /// <summary>
+        /// Whether the address is absolute and has the source's scheme, host and port.
+        /// </summary>
+        public static bool IsSameOrigin(this string uri, Uri source)
+        {
+            return source != null && Uri.TryCreate(uri, UriKind.Absolute, out var target)
+                && Uri.Compare(target, source, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+        }
     }
 }
