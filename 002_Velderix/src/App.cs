@@ -93,7 +93,7 @@ namespace Velderix
                 CTS.Cancel();
                 Velderix.Services.Updater.Instance.Stop().ConfigureAwait(false);
 
-                App.Current.HotKeyManager.UnHook();
+                App.Current.HotKeyManager?.UnHook();
 
                 
                 Logger.Log(LogLevel.Debug, "== Exit ======================");
@@ -118,7 +118,8 @@ namespace Velderix
                 FirstRun = true;
             }
 
-            CheckRequiredWindowsVersion();
+            if (!CheckRequiredWindowsVersion())
+                return;
 
             ProtocolRegistrator.RegisterUriScheme(Consts.AppProtocol, AppConfig.ProcessName);
 
@@ -130,13 +131,15 @@ namespace Velderix
             base.OnStartup(e);
         }
 
-        private void CheckRequiredWindowsVersion()
+        private bool CheckRequiredWindowsVersion()
         {
             if (AppConfig.WindowsMinBuildNumber > 0 && OSVersion.BuildNumber < AppConfig.WindowsMinBuildNumber)
             {
                 MessageBox.Show(LocalizationStrings.Message_NotSupportedWinVersion);
                 Shutdown();
+                return false;
             }
+            return true;
         }
 
         public void SetUILang(string lang)
@@ -240,7 +243,7 @@ namespace Velderix
         {
             // waiting for webview2 complete scripts injection
             int tryCnt = 0;
-            while (AuthReceived == null || (Velderix.MainWindow.Instance?.WebViewScriptsInjected == false && tryCnt < 60))
+            while ((AuthReceived == null || Velderix.MainWindow.Instance?.WebViewScriptsInjected == false) && tryCnt < 60)
             {
                 Thread.Sleep(1000);
                 tryCnt++;

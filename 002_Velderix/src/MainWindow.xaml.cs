@@ -734,12 +734,13 @@ namespace Velderix
             // back to the runtime bundled next to the executable.
             var browserExecutableFolder = _webViewRegistryHelper.IsWebView2Installed() ? null : Path.Combine(Consts.AppExeFolder, Consts.WebView2InstallFolder);
             var userDataFolder = Path.Combine(Consts.UserAppDataFolder, Consts.WebView2UserDataFolder);
+            var source = GetWebViewSource(AppConfig.RunAppPath);
             
             _webViewHost = new WebViewHost(new WebViewHostOptions
             {
                 BrowserExecutableFolder = browserExecutableFolder,
                 UserDataFolder = userDataFolder,
-                Source = GetWebViewSource(AppConfig.RunAppPath),
+                Source = source,
                 OpenDevToolsWindow = AppConfig.OpenDevTools,
                 AreDevToolsEnabled = AppConfig.OpenDevTools ? (bool?)null : false,
                 DefaultBackgroundColor = ColorTranslator.FromHtml(BackgroundColor),
@@ -748,7 +749,7 @@ namespace Velderix
                 InjectDefaultHostScripts = false,
                 GridRow = 1,
                 IsNavigationAllowed = (uri) => uri != null && 
-                                               uri.EndsWith("index.html"),
+                                               uri.EndsWith("index.html") && uri.IsSameOrigin(source),
                 OnWebMessageReceived = WebViewHost_WebMessageReceived,
                 OnDomContentLoadedAsync = () =>
                 {
@@ -844,7 +845,8 @@ namespace Velderix
             _webViewHost.Focus();
 
             // Subscribed here, after injection, so theme changes reach the page only once it can
-            // handle them. Every later Inject call subscribes again.
+            // handle them. Removing it first keeps a reload from subscribing it twice.
+            SystemEvents.UserPreferenceChanging -= SystemEvents_UserPreferenceChanging;
             SystemEvents.UserPreferenceChanging += SystemEvents_UserPreferenceChanging;
 
             WebViewScriptsInjected = true;
@@ -1634,6 +1636,7 @@ namespace Velderix
         }
         private async Task OnVelderixException(Exception ex)
         {
+            Logger.Error(ex);
         }
 
         public async Task VelderixActivate(bool byHotKey)

@@ -66,9 +66,9 @@ namespace Velderix.Services
             throw new ArgumentException("invalid key combination");
          }
 
-         // The first single-character token is parsed as the key; Enum.Parse throws on characters
-         // that are not Keys names.
-         var k = split.Where(x => x.Length == 1).Select(x => (Keys?)Enum.Parse(typeof(Keys), x, true)).FirstOrDefault();
+         // The first single-character token is parsed as the key, a digit as its D0-D9 key;
+         // Enum.Parse throws on characters that are not Keys names.
+         var k = split.Where(x => x.Length == 1).Select(x => (Keys?)Enum.Parse(typeof(Keys), char.IsDigit(x[0]) ? "D" + x : x, true)).FirstOrDefault();
 
          if (k == null)
          {
