@@ -55,6 +55,7 @@ public partial class EdgeAlertWindow : Window
         if (e.Key == Key.Escape)
         {
             this.Close();
+            _instance = null;
         }
     }
 
@@ -142,11 +143,11 @@ public partial class EdgeAlertWindow : Window
         
         var placementInfo = _windowPlacementService.GetPlacementInfo(this, Handle);
 
-        // The check divides the working area by DPI scale, but the assignment does not, so at
-        // scale 1.5 a left edge of 300 pixels gives Left = 300, not 200.
+        // The working area is in pixels, so it is divided by the DPI scale: at scale 1.5 a left
+        // edge of 300 pixels gives Left = 200.
         if (Left < placementInfo.WorkingAreaLeft / placementInfo.DpiScaleX)
         {
-            Left = placementInfo.WorkingAreaLeft;
+            Left = placementInfo.WorkingAreaLeft / placementInfo.DpiScaleX;
         }
 
         if (Left + Width > placementInfo.WorkingAreaRight / placementInfo.DpiScaleX)

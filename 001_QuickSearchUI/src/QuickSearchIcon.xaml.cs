@@ -243,7 +243,8 @@ namespace QuickSearchUI
         }
 
         /// <summary>
-        /// Runs on a worker-thread continuation, so the view change is sent to the UI dispatcher.
+        /// Runs as a continuation on the UI thread, and only while the text it was detected for is
+        /// still the current one.
         /// Writer mode only ever switches on here; SetDefaultView switches it off.
         /// </summary>
         void languageDetected(string? language)
@@ -281,12 +282,14 @@ namespace QuickSearchUI
             if (!isReadOnly && _detectedLanguage is null && !_isWriterMode)
             {
                 _detectedString = LanguageDetectionService?.TextToDetect(automationData.Text);
+                var detectedString = _detectedString;
                 if (_detectedString is not null)
                 {
                     LanguageDetectionService?.DetectLanguageAsync(_detectedString).ContinueWith(async r => {
                         var language = await r;
-                        languageDetected(language);
-                    });
+                        if (ReferenceEquals(detectedString, _detectedString))
+                            languageDetected(language);
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
             }
             
@@ -343,10 +346,10 @@ namespace QuickSearchUI
             {
                 return;
             }
-            // As in the alert window, this comparison is scaled but the assigned value is not.
+            // As in the alert window, the working area in pixels is divided by the DPI scale.
             if (Left < placementInfo.WorkingAreaLeft / placementInfo.DpiScaleX)
             {
-                Left = placementInfo.WorkingAreaLeft;
+                Left = placementInfo.WorkingAreaLeft / placementInfo.DpiScaleX;
             }
 
             if (Left + Width > placementInfo.WorkingAreaRight / placementInfo.DpiScaleX)
@@ -358,7 +361,7 @@ namespace QuickSearchUI
             // bottom check that follows can still move it back above.
             if (Top < placementInfo.WorkingAreaTop / placementInfo.DpiScaleY)
             {
-                Top = (automationData.LastSelectionTop + automationData.FirstSelectionHeight) / placementInfo.DpiScaleY + Height + 12;
+                Top = (automationData.LastSelectionTop + automationData.LastSelectionHeight - 12) / placementInfo.DpiScaleY;
             }
 
             if (Top + Height > placementInfo.WorkingAreaBottom / placementInfo.DpiScaleY)

@@ -16,6 +16,7 @@ using Shared.Common;
 using Shared.Common.Enums;
 using Shared.Common.Classes;
 using Shared.Common.Services;
+using Velderix.Common.Utils;
 using WebView2Host;
 
 namespace QuickSearchUI
@@ -207,11 +208,12 @@ namespace QuickSearchUI
 
         private async void InitializeBrowser()
         {
+            var source = GetWebViewSource(UiConfig?.PopupRunAppPath);
             var wi = new WebViewHostOptions()
             {
                 BrowserExecutableFolder = UiConfig?.WebViewBrowserExecutableFolder,
                 UserDataFolder = UiConfig?.WebViewUserDataFolder,
-                Source = GetWebViewSource(UiConfig?.PopupRunAppPath),
+                Source = source,
                 Focusable = false,
                 DefaultBackgroundColor = System.Drawing.Color.Transparent,
                 OpenDevToolsWindow = UiConfig?.OpenDevTools ?? false,
@@ -220,9 +222,10 @@ namespace QuickSearchUI
                 InjectDefaultHostScripts = false,
                 IsNavigationAllowed = uri =>
                 {
-                    // Navigation is allowed only to addresses ending in "index.html". Any other
-                    // link the page tries to follow is not loaded in the popup.
-                    return uri != null && uri.EndsWith("index.html");
+                    // Navigation is allowed only to addresses ending in "index.html" on the source's
+                    // scheme, host and port. Any other link the page tries to follow is not loaded
+                    // in the popup.
+                    return uri != null && uri.EndsWith("index.html") && uri.IsSameOrigin(source);
                 },
                 OnWebMessageReceived = WebViewHost_WebMessageReceived,
                 OnDomContentLoadedAsync = () =>
@@ -350,6 +353,7 @@ namespace QuickSearchUI
 
         private async Task OnVelderixException(Exception ex)
         {
+            Logger.Error(ex);
         }
 
         private void Halt(string message)
@@ -455,7 +459,7 @@ namespace QuickSearchUI
                 {
                     if (!string.IsNullOrEmpty(o.error))
                     {
-                         Task.Factory.StartNew(async () =>
+                         Dispatcher.InvokeAsync(async () =>
                         {
                             await _webViewHost.InvokeScriptAsync(o.error, new string[] { ex.Message});
                         });
@@ -894,8 +898,8 @@ namespace QuickSearchUI
                 top = this._qsData.FirstSelectionTop - (int)((QuickSearchWindowMinHeight-10) * placement.DpiScaleY);
 
                 // here is the TOP fix
-                if (this.Top < 0)
-                    this.Top = 0;
+                if (top < 0)
+                    top = 0;
             }
 
             return top;
