@@ -95,11 +95,15 @@ namespace WebView2Host
                 throw new InvalidOperationException("WebViewHost must be initialized before restart.");
             }
 
-            // The disposed and container checks run before the lock is taken, so a Dispose that
-            // lands while waiting is not rechecked here.
+            // A Dispose that lands while waiting ends the restart once the lock is taken.
             await _restartLock.WaitAsync();
             try
             {
+                if (_disposed)
+                {
+                    return;
+                }
+
                 await CreateAndInitializeViewAsync();
             }
             finally
@@ -182,9 +186,12 @@ namespace WebView2Host
             }
 
             DisposeView();
-            // The view is torn down before the lock is disposed; a RestartAsync still waiting on
-            // the lock will then see ObjectDisposedException.
-            _restartLock.Dispose();
+            // The lock is disposed only while no restart holds it or waits for it; one that does
+            // releases it and then finds the host disposed.
+            if (_restartLock.CurrentCount == 1)
+            {
+                _restartLock.Dispose();
+            }
             _disposed = true;
         }
 
