@@ -23,6 +23,9 @@ namespace Velderix.Tests
 
             await program.DeleteAsync("UILanguage");
             Assert.Null(await new LocalStorageService(path).GetAsync<string>("UILanguage"));
+
+            program.Clear();
+            Assert.Null(await new LocalStorageService(path).GetAsync<string>("Token"));
         }
     }
 }

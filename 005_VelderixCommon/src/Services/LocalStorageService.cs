@@ -115,6 +115,7 @@ namespace Velderix.Common.Services
         public void Clear()
         {
             _list = new ConcurrentDictionary<string, string>();
+            Save();
         }
     }
 }
