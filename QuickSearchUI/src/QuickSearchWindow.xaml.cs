@@ -473,14 +473,14 @@ namespace QuickSearchUI
             }
         }
 
-        private void ApiQsModeChanged(object oData)
+        private void ApiQsModeChanged(object data)
         {
             try
             {
                 if (QuickSearchHost != null)
                 {
                     // A null value is stored as null and is not converted to text.
-                    this.QuickSearchHost.LastQsMode = oData?.ToString();
+                    this.QuickSearchHost.LastQsMode = data?.ToString();
                 }
             }
             catch

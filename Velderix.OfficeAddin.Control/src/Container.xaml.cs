@@ -415,9 +415,9 @@ namespace Velderix.OfficeAddin.Control {
         }
 
 
-        private async void ApiSwitchActiveAddinMode(JObject oData, string onSuccess, string onError) {
+        private async void ApiSwitchActiveAddinMode(JObject data, string onSuccess, string onError) {
             try {
-                var mode = oData.ToObject<ApiSwitchActiveAddinModeArgs>()?.value;
+                var mode = data.ToObject<ApiSwitchActiveAddinModeArgs>()?.value;
                 if (mode != 1 && mode != 2)
                     return;
                 try {
@@ -520,7 +520,7 @@ namespace Velderix.OfficeAddin.Control {
         }
 
 
-        private void envokeSkipSelection() {
+        private void invokeSkipSelection() {
             try {
                 WMSender.SendMessage(WMSenderId, Common.Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.SkipSelection);
                 System.Threading.Thread.Sleep(50);
@@ -733,12 +733,12 @@ namespace Velderix.OfficeAddin.Control {
                     }
                 }
                 if (!isMultipleReplacement) {
-                    this.envokeSkipSelection();
+                    this.invokeSkipSelection();
                 }
                 range.ApplyChanges();
                 if (p.highlight) {
                     if (!isMultipleReplacement) {
-                        this.envokeSkipSelection();
+                        this.invokeSkipSelection();
                     }
                     range.GetRangeTextOnly.Select();
                 }
@@ -1061,7 +1061,7 @@ namespace Velderix.OfficeAddin.Control {
             }
         }
         void SetSelection(XRange range) {
-            this.envokeSkipSelection();
+            this.invokeSkipSelection();
             onSelectionChangedEventEnabled.OnNext(false);
             range.GetRangeTextOnly.Select();
             onSelectionChangedEventEnabled.OnNext(true);
@@ -1091,7 +1091,7 @@ namespace Velderix.OfficeAddin.Control {
                     if (sel != null && expandLeftWholeWord) {
                         var shape = sel.Shape;
                         if (shape != null) {
-                            envokeSkipSelection();
+                            invokeSkipSelection();
                             shape.Select();
                             return this.GetSelection();
                         }
@@ -1144,16 +1144,16 @@ namespace Velderix.OfficeAddin.Control {
 
 
         private async void ApiGetSentence(JObject data, string onSuccess, string onError) {
-            bool alightwindow = false;
+            bool isProtected = false;
             try {
-                alightwindow = IsProtected;
+                isProtected = IsProtected;
             }
             catch {
                 if (!string.IsNullOrEmpty(onError))
                     await _webViewHost.InvokeScriptAsync(onError, "WINDOW_DEACTIVATED");
                 return;
             }
-            if (alightwindow) {
+            if (isProtected) {
                 if (!string.IsNullOrEmpty(onError))
                     await _webViewHost.InvokeScriptAsync(onError, "TEXT_PROTECTED");
                 return;
@@ -1346,7 +1346,7 @@ namespace Velderix.OfficeAddin.Control {
                 var loginType = p.loginType;
                 string url = "";
                 var version = GetVersion();
-                var velderixStateInitData = $"initiator={_authInitiator}&loc={p.eventLocation}".ToBase64SUrltring();
+                var velderixStateInitData = $"initiator={_authInitiator}&loc={p.eventLocation}".ToBase64UrlString();
                 var velderixStateUrlEncoded = Uri.EscapeDataString(@"&state=" + velderixStateInitData);
                 switch (loginType) {
                     case LoginTypeEnum.Login:

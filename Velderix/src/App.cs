@@ -190,14 +190,14 @@ namespace Velderix
 
                                     var parsed = ParseQuery(state);
 
-                                    if (parsed.TryGetValue("initiator", out string val0))
+                                    if (parsed.TryGetValue("initiator", out string initiator))
                                     {
-                                        word = val0;
+                                        word = initiator;
                                     }
 
-                                    if (parsed.TryGetValue("loc", out string val00))
+                                    if (parsed.TryGetValue("loc", out string location))
                                     {
-                                        eventLocation = val00;
+                                        eventLocation = location;
                                     }
                                 }
                             }
@@ -254,13 +254,13 @@ namespace Velderix
 
         private Dictionary<string, string> ParseQuery(string query)
         {
-            Dictionary<string, string> parescQrey = new Dictionary<string, string>();
+            Dictionary<string, string> parsedQuery = new Dictionary<string, string>();
             Regex regex = new Regex(@"(?:[?&]|^)([^&]+)=([^&]*)");
             foreach (Match m in regex.Matches(query))
             {
-                parescQrey[m.Groups[1].Value] = Uri.UnescapeDataString(m.Groups[2].Value);
+                parsedQuery[m.Groups[1].Value] = Uri.UnescapeDataString(m.Groups[2].Value);
             }
-            return parescQrey;
+            return parsedQuery;
         }
 
         public bool SignalExternalCommandLineArgs(IList<string> args)

@@ -702,7 +702,7 @@ namespace Velderix
         }
 
         #endregion
-        public async Task TranslateText(string text, string paragrath, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
+        public async Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
         {
             _qsHelper = qSHelper;
             // Replacing the selected text is offered only when the caller allows writes and
@@ -710,7 +710,7 @@ namespace Velderix
             var canReplace = (!readOnly && qSHelper != null);
             if (needSyncQSMode)
                 await GetQsStorageItem();
-            await VelderixTranslate(text, paragrath, canReplace, lang, false, isFromWoW);
+            await VelderixTranslate(text, paragraph, canReplace, lang, false, isFromWoW);
             return;
         }
 
@@ -1112,11 +1112,11 @@ namespace Velderix
 
         }
         
-        private async void ApiDeleteQuickSearchExclusions(string app, string oSuccess, string oError)
+        private async void ApiDeleteQuickSearchExclusions(string app, string onSuccess, string onError)
         {
             _qSAvailabilityHelper.ExcludeUnsupportedApp(app);
-            if (!String.IsNullOrEmpty(oSuccess))
-                await _webViewHost.InvokeScriptAsync(oSuccess);
+            if (!String.IsNullOrEmpty(onSuccess))
+                await _webViewHost.InvokeScriptAsync(onSuccess);
         }
         private async void ApiGetQuickSearchExclusions(string onSuccess, string onError)
         {
@@ -1193,7 +1193,7 @@ namespace Velderix
             {
                 var args = data.ToObject<ApiToggleWindowSizeArgs>();
           
-                ApplySizeWindowButtomState(args.state, args.visible);
+                ApplySizeWindowButtonState(args.state, args.visible);
             }
             catch (Exception ex)
                 {
@@ -1231,7 +1231,7 @@ namespace Velderix
         {
             try
             {
-                RegisterOnSturtUp(on);
+                RegisterOnStartUp(on);
 
                 if (!String.IsNullOrEmpty(onSuccess))
                 {
@@ -1534,7 +1534,7 @@ namespace Velderix
                 // The event location travels through the sign-in flow as an encoded state
                 // parameter. Its text is "loc=" followed by the number, or "loc=" alone when the
                 // number is null.
-                var stateTokenBase64 = ("loc=" + args.eventLocation).ToBase64SUrltring();
+                var stateTokenBase64 = ("loc=" + args.eventLocation).ToBase64UrlString();
                 var stateToken = Uri.EscapeDataString("&state=" + stateTokenBase64);
 
                 switch (args.loginType)
@@ -1812,10 +1812,10 @@ namespace Velderix
 
         private bool IsRegisteredOnStartUp()
         {
-            return RegistryHelper.IsRegisteredOnSturtUp(ShortcutHelper.AutoStartPath).GetValueOrDefault();
+            return RegistryHelper.IsRegisteredOnStartUp(ShortcutHelper.AutoStartPath).GetValueOrDefault();
         }
 
-        private void RegisterOnSturtUp(bool on)
+        private void RegisterOnStartUp(bool on)
         {
             // Autostart runs the app with "-minimized", so it starts hidden in the tray.
             if (on)
@@ -1892,10 +1892,10 @@ namespace Velderix
 
         public void SetUILang(string lang)
         {
-            System.Globalization.CultureInfo ci_backup = new System.Globalization.CultureInfo(lang);
+            System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(lang);
 
-            System.Threading.Thread.CurrentThread.CurrentCulture = ci_backup;
-            System.Threading.Thread.CurrentThread.CurrentUICulture = ci_backup;
+            System.Threading.Thread.CurrentThread.CurrentCulture = ci;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = ci;
         }
 
         bool _exitDialogActive = false;
@@ -1942,7 +1942,7 @@ namespace Velderix
             }
         }
 
-        private void ApplySizeWindowButtomState(bool isChecked, bool? visible = null)
+        private void ApplySizeWindowButtonState(bool isChecked, bool? visible = null)
         {
             SetWindowSizeDouble(isChecked);
         }

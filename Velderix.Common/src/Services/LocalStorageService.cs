@@ -11,7 +11,7 @@ namespace Velderix.Common.Services
         Task<T> GetAsync<T>(string name);
         Task<T> GetFreshAsync<T>(string name);
         Task SetAsync<T>(string name, T value);
-        Task DeleteAsync(string oName);
+        Task DeleteAsync(string name);
         void Clear();
     }
 

@@ -10,7 +10,7 @@ namespace Velderix.Common.Utils
         /// <summary>
         /// UTF-8, then Base64 with "-" and "_" for "+" and "/", without the "=" padding.
         /// </summary>
-        public static string ToBase64SUrltring(this string text)
+        public static string ToBase64UrlString(this string text)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }

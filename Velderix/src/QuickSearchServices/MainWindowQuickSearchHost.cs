@@ -30,7 +30,7 @@ namespace Velderix.QuickSearchServices
         }
 
         public Task TranslateText(string text,
-                                  string paragrath,
+                                  string paragraph,
                                   int? pos,
                                   bool readOnly,
                                   string lang = null,
@@ -38,7 +38,7 @@ namespace Velderix.QuickSearchServices
                                   bool isFromWoW = false,
                                   bool needSyncQSMode = false)
         {
-            return _mainWindow.TranslateText(text, paragrath, pos, readOnly, lang, qSHelper, isFromWoW, needSyncQSMode);
+            return _mainWindow.TranslateText(text, paragraph, pos, readOnly, lang, qSHelper, isFromWoW, needSyncQSMode);
         }
 
         public Task QSShowMore(string tab,
