@@ -50,7 +50,7 @@ public partial class EdgeAlertWindow : Window
         }
     }
 
-    private void QuickSearchWindow_OnPreviewKeyDown(object sender, KeyEventArgs e)
+    private void EdgeAlertWindow_OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape)
         {

@@ -150,21 +150,21 @@ namespace QuickSearchUI
             }
 
             // The clipboard read runs on a worker thread; the continuation goes back to the UI
-            // thread because ActivateTranslation2 opens windows.
+            // thread because ShowTranslation opens windows.
             var task = new Task(() => { AutomationWatcher?.UpdateTextUsingClipboard(qsMode); });
 
             task.ContinueWith(_ =>
             {
                 Dispatcher.Invoke(() =>
                 {
-                    ActivateTranslation2(isCorrection, qsMode, useQS);
+                    ShowTranslation(isCorrection, qsMode, useQS);
                 });
             });
             
             task.Start();
         }
 
-        private void ActivateTranslation2(bool isCorrection, QuickSearchCore.QSModes qsMode, bool useQS)
+        private void ShowTranslation(bool isCorrection, QuickSearchCore.QSModes qsMode, bool useQS)
         {
             // Read again because the clipboard update may have changed the current data.
             var qsData = AutomationWatcher?.CurrentQuickSearchData;

@@ -209,7 +209,7 @@ namespace QuickSearchUI
         private async void InitializeBrowser()
         {
             var source = GetWebViewSource(UiConfig?.PopupRunAppPath);
-            var wi = new WebViewHostOptions()
+            var options = new WebViewHostOptions()
             {
                 BrowserExecutableFolder = UiConfig?.WebViewBrowserExecutableFolder,
                 UserDataFolder = UiConfig?.WebViewUserDataFolder,
@@ -249,7 +249,7 @@ namespace QuickSearchUI
 
             _webViewHost?.Dispose();
 
-            var tempWebViewHost = new WebViewHost(wi);
+            var tempWebViewHost = new WebViewHost(options);
             this._webViewHost = tempWebViewHost;
             try
             {
@@ -889,9 +889,9 @@ namespace QuickSearchUI
 			// This checks whether the tallest possible popup fits below the selection. Example: at
 			// scaling 1 the max height is 426, so with top 700 and WorkingAreaBottom 1040, 1126
 			// exceeds the limit and the popup moves up.
-			double calculated2 = (QuickSearchWindowMaxHeight*placement.DpiScaleY) +top;
+			double tallestPopupBottom = (QuickSearchWindowMaxHeight*placement.DpiScaleY) +top;
 
-            if (calculated2 > placement.WorkingAreaBottom)
+            if (tallestPopupBottom > placement.WorkingAreaBottom)
             {
                 // When it moves up, it is placed above the first selection line by the minimum
                 // height less 10. At scaling 1 that is 245 units.
@@ -921,7 +921,7 @@ namespace QuickSearchUI
         public QSAvailabilityHelper QuickSearchAvailabilityHelper { get; set; } 
 
 
-        public void UpdateLayout2()
+        public void UpdateTooltips()
         {
             TooltipsStrings.Instance.UpdateTooltips();
         }

@@ -1184,16 +1184,16 @@ namespace Velderix.OfficeAddin.Control {
                     return;
                 }
                 int rangeIndex = RangesList.IndexOf(range);
-                var prevRange = rangeIndex + 1 < RangesList.Count ? RangesList[rangeIndex + 1] : null;
-                var nextRange = rangeIndex > 0 ? RangesList[rangeIndex - 1] : null;
+                var nextRange = rangeIndex + 1 < RangesList.Count ? RangesList[rangeIndex + 1] : null;
+                var prevRange = rangeIndex > 0 ? RangesList[rangeIndex - 1] : null;
                 string suggestion;
                 _cache.TryGetValue(range.Text ?? "", out suggestion);
                 var response = new
                 {
                     id = range.Id,
                     text = range.Text,
-                    cacheNextId = prevRange?.Id,
-                    cachePrevId = nextRange?.Id,
+                    cacheNextId = nextRange?.Id,
+                    cachePrevId = prevRange?.Id,
                     suggestion,
                 };
                 if (response.text != null) {
@@ -1453,7 +1453,7 @@ namespace Velderix.OfficeAddin.Control {
                         onSelectionChangedEventEnabled.OnNext(false);
                         if (this.IsPowerPoint && this.Presentation != null) {
                             int offset = _SpeakTextRange.Start;
-                            var words = _SpeakTextRange.TextRange
+                            var word = _SpeakTextRange.TextRange
                                 .Words()
                                 .Select(x => {
                                     var r = x as NetOffice.PowerPointApi.TextRange;
@@ -1471,10 +1471,10 @@ namespace Velderix.OfficeAddin.Control {
                                 })
                                 .ToList()
                                 .FirstOrDefault(x => x.start - offset >= e.CharacterPosition);
-                            if (words != null) {
-                                if (_SpeakTextLastIndex != words.index) {
-                                    words.range.Select();
-                                    _SpeakTextLastIndex = words.index;
+                            if (word != null) {
+                                if (_SpeakTextLastIndex != word.index) {
+                                    word.range.Select();
+                                    _SpeakTextLastIndex = word.index;
                                 }
                             }
                         }

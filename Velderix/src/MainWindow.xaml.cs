@@ -25,7 +25,6 @@ using static Velderix.Common.OfficeRegistry;
 using NLogManager = NLog.LogManager;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Forms.Clipboard;
-using WOW = Velderix.Common.Services.WindowsMessageListenerService;
 
 using System.ComponentModel;
 using System.IO;
@@ -61,7 +60,7 @@ namespace Velderix
         private IQuickSearchUiService? _quickSearchUiService;
         private MainWindowQuickSearchHost? _quickSearchHost;
         private QuickSearchModule? _quickSearchModule;
-        private QuickSearchData? _qsHelper;
+        private QuickSearchData? _qsData;
         private QSAvailabilityHelper _qSAvailabilityHelper;
         private QSAvailabilityHelper QSAvailabilityHelperInstance => _quickSearchModule.QSAvailabilityHelper;
 
@@ -70,7 +69,7 @@ namespace Velderix
 
         private System.Windows.Forms.NotifyIcon notifyIcon;
         private double windowWidth;
-        private WOW _wmListener;
+        private WindowsMessageListenerService _wmListener;
         private bool _webViewRefreshed;
         private WebViewHost _webViewHost;
 
@@ -311,9 +310,9 @@ namespace Velderix
                 // Left is saved before FixOutsideWindowPosition moves the window. Restoring the
                 // normal size later puts the window back where it was, unless the user drags it in
                 // between, which clears oldLeft.
-                var of = Left;
+                var previousLeft = Left;
                 FixOutsideWindowPosition(isWindowDockedRight);
-                oldLeft = of;
+                oldLeft = previousLeft;
                 return;
             }
 
@@ -341,9 +340,9 @@ namespace Velderix
             Width = w;
             if (isWide)
             {
-                var of = Left;
+                var previousLeft = Left;
                 FixOutsideWindowPosition(isWindowDockedRight);
-                oldLeft = of;
+                oldLeft = previousLeft;
                 return;
             }
 
@@ -465,7 +464,7 @@ namespace Velderix
         private void ListenBroadCastMessages()
         {
             const string messageName = "VelderixGlobalMessage";
-            _wmListener = new WOW();
+            _wmListener = new WindowsMessageListenerService();
             _wmListener.RegisterMessage(messageName);
             _wmListener.Message += (s, e) =>
             {
@@ -662,18 +661,18 @@ namespace Velderix
         {
             // Replacement needs the quick search context saved by the last TranslateText or
             // QSShowMore call. Without it, this returns false and changes nothing.
-            if (_qsHelper != null)
-                text = _qsHelper.PrepareTextToReplace(text);
+            if (_qsData != null)
+                text = _qsData.PrepareTextToReplace(text);
             else
                 return false;
 
-            return _quickSearchModule?.SelectionSource?.ReplaceTextSelection(_qsHelper, text) ?? false;
+            return _quickSearchModule?.SelectionSource?.ReplaceTextSelection(_qsData, text) ?? false;
         }
 
         public async Task QSShowMore(string tab, string text, string sentence = "", bool canInsert = false, string lang = "",
-            string target = "", QSSources qsSource = QSSources.QSSource_TextSelection, string qsRephrase = "", QuickSearchData qsHelper = null)
+            string target = "", QSSources qsSource = QSSources.QSSource_TextSelection, string qsRephrase = "", QuickSearchData qsData = null)
         {
-            _qsHelper = qsHelper;
+            _qsData = qsData;
             try
             {
                 // The page expects strings. A null sentence, lang or target is passed as "", and
@@ -702,12 +701,12 @@ namespace Velderix
         }
 
         #endregion
-        public async Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
+        public async Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qsData = null, bool isFromWoW = false, bool needSyncQSMode = false)
         {
-            _qsHelper = qSHelper;
+            _qsData = qsData;
             // Replacing the selected text is offered only when the caller allows writes and
             // supplies a quick search context.
-            var canReplace = (!readOnly && qSHelper != null);
+            var canReplace = (!readOnly && qsData != null);
             if (needSyncQSMode)
                 await GetQsStorageItem();
             await VelderixTranslate(text, paragraph, canReplace, lang, false, isFromWoW);
@@ -1454,11 +1453,11 @@ namespace Velderix
             uiLanguage = lang;
             App.Current.SetUILang(lang);
             InitNotifyIcon();
-            UpdateLayout2();
-            _quickSearchModule?.Window?.UpdateLayout2();
+            UpdateTooltips();
+            _quickSearchModule?.Window?.UpdateTooltips();
         }
 
-        private void UpdateLayout2()
+        private void UpdateTooltips()
         {
             buttonMinimize.ToolTip      = LocalizationStrings.TooltipButtonMinimize;
             buttonClose.ToolTip         = LocalizationStrings.TooltipButtonClose;

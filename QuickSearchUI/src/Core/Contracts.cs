@@ -12,8 +12,8 @@ namespace QuickSearchCore
         string BackgroundColor { get; }
         bool UseDarkTheme { get; }
         string LastQsMode { get; set; }
-        Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false);
-        Task QSShowMore(string tab, string text, string sentence = "", bool canInsert = false, string lang = "", string target = "", QSSources qsSource = QSSources.None, string qsRephrase = "", QuickSearchData qsHelper = null);
+        Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qsData = null, bool isFromWoW = false, bool needSyncQSMode = false);
+        Task QSShowMore(string tab, string text, string sentence = "", bool canInsert = false, string lang = "", string target = "", QSSources qsSource = QSSources.None, string qsRephrase = "", QuickSearchData qsData = null);
         Task OpenSettings();
         Task OpenFeedback();
         Task VelderixNotifySettingsUpdated();

@@ -34,11 +34,11 @@ namespace Velderix.QuickSearchServices
                                   int? pos,
                                   bool readOnly,
                                   string lang = null,
-                                  QuickSearchData qSHelper = null,
+                                  QuickSearchData qsData = null,
                                   bool isFromWoW = false,
                                   bool needSyncQSMode = false)
         {
-            return _mainWindow.TranslateText(text, paragraph, pos, readOnly, lang, qSHelper, isFromWoW, needSyncQSMode);
+            return _mainWindow.TranslateText(text, paragraph, pos, readOnly, lang, qsData, isFromWoW, needSyncQSMode);
         }
 
         public Task QSShowMore(string tab,
@@ -49,9 +49,9 @@ namespace Velderix.QuickSearchServices
                                string target = "",
                                QSSources qsSource = QSSources.None,
                                string qsRephrase = "",
-                               QuickSearchData qsHelper = null)
+                               QuickSearchData qsData = null)
         {
-            return _mainWindow.QSShowMore(tab, text, sentence, canInsert, lang, target, qsSource, qsRephrase, qsHelper);
+            return _mainWindow.QSShowMore(tab, text, sentence, canInsert, lang, target, qsSource, qsRephrase, qsData);
         }
 
         public Task OpenSettings()

@@ -41,7 +41,7 @@ namespace Velderix.Services
       public const int WM_HOTKEY = 0x0312;
 
       private const int WH_KEYBOARD_LL = 13;
-      private const int WH_KEYDOWN = 0x100;
+      private const int WM_KEYDOWN = 0x100;
       private const int WM_SYSKEYDOWN = 0x104;
 
       private KeyboardHookProc _proc;
@@ -136,7 +136,7 @@ namespace Velderix.Services
       {
          // Negative codes must be passed on untouched; only key-down and system key-down (Alt
          // held) messages are examined.
-         if (code >= 0 && (wParam == (IntPtr)WH_KEYDOWN || wParam == (IntPtr)WM_SYSKEYDOWN))
+         if (code >= 0 && (wParam == (IntPtr)WM_KEYDOWN || wParam == (IntPtr)WM_SYSKEYDOWN))
          {
             // The first field of the low-level keyboard structure at lParam is the virtual key
             // code.
