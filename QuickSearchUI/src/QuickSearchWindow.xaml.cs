@@ -53,9 +53,9 @@ namespace QuickSearchUI
             // Set WS_EX_NOACTIVATE once the native handle exists, so showing or clicking the popup
             // does not take focus from the program whose text is selected. Without it, replacing
             // the selection would target a window that is no longer active.
-            int exStyle = (int)GetWindowLong(wndHelper.Handle, GWL_EXSTYLE);
+            int exStyle = GetWindowLong(wndHelper.Handle, GWL_EXSTYLE);
             
-            exStyle |= (int)WS_EX_NOACTIVATE;
+            exStyle |= WS_EX_NOACTIVATE;
             
 
             SetWindowLong(wndHelper.Handle, GWL_EXSTYLE, exStyle);
@@ -249,11 +249,10 @@ namespace QuickSearchUI
 
             _webViewHost?.Dispose();
 
-            var tempWebViewHost = new WebViewHost(options);
-            this._webViewHost = tempWebViewHost;
+            this._webViewHost = new WebViewHost(options);
             try
             {
-                await _webViewHost.InitializeAsync((Panel)contentGrid);
+                await _webViewHost.InitializeAsync(contentGrid);
             }
             catch (WebViewHostInitializationException wex)
             {
@@ -603,7 +602,7 @@ namespace QuickSearchUI
         private async Task ApiDisableQuickSearch(JContainer o)
         {
             // If there is no numeric "mode", nothing is disabled and no settings update is sent.
-            int?mode = ((JToken)o).Value<int?>("mode");
+            int? mode = o.Value<int?>("mode");
             if (mode.HasValue)
             {
                 QuickSearchAvailabilityHelper.DisableQSForAppOrDomain((QuickSearchModeEnum)mode.Value, this._qsData.AppName, this._qsData.DomainName);
@@ -634,7 +633,7 @@ namespace QuickSearchUI
         {
             // The page sends a size in CSS pixels, and 229 is used if it is missing. It is scaled
             // and 26 is added for the header. Example: 300 at scaling 1.5 gives 300*1.5+26 = 476.
-            var height = (int?)((JToken)o).Value<int?>("height") ?? 229;
+            var height = o.Value<int?>("height") ?? 229;
             this.Height = (height * (ScalingService?.CurrentScaling ?? 1.0)) + 26.0;
             this.FixOutsideWindowPosition();
         }
@@ -643,7 +642,7 @@ namespace QuickSearchUI
         {
             // The width is handled the same way with a 30 unit allowance. Example: 450 at scaling
             // 1.25 gives 592.5.
-            var width = (int?)((JToken)o).Value<int?>("width") ?? 229;
+            var width = o.Value<int?>("width") ?? 229;
             this.Width = (width * (ScalingService?.CurrentScaling ?? 1.0)) + 30.0 ;
             this.FixOutsideWindowPosition();
         }
@@ -813,7 +812,7 @@ namespace QuickSearchUI
         {
             // This polls every 100 ms until the page has sent documentReady. IsReady is never
             // reset, so after the first load the wait ends at once.
-            while (this == null || !this.IsReady)
+            while (!this.IsReady)
                 Thread.Sleep(100);
 
             // Script calls must be made on the UI thread, so the work is posted to the dispatcher.
@@ -841,7 +840,7 @@ namespace QuickSearchUI
 
 		private void doWindowReadySettings()
 		{
-			while (this == null || !this.IsReady)
+			while (!this.IsReady)
 				Thread.Sleep(100);
 
 			Application.Current.Dispatcher.InvokeAsync(async () =>

@@ -285,9 +285,8 @@ namespace Velderix
 
         private void StoreWindowPosition(double left, double top)
         {
-            (double, double) tuple = (left, top);
             // The write is fire-and-forget, since the call runs from Closed and nothing awaits it.
-            App.LocalStorage.SetAsync("WindowPosition", tuple).ConfigureAwait(false);
+            App.LocalStorage.SetAsync("WindowPosition", (left, top)).ConfigureAwait(false);
         }
 
         private void SetWindowSizeDouble(bool x2)
@@ -1430,7 +1429,7 @@ namespace Velderix
         {
             try
             {
-                var args = (data.ToObject<ApiGetStorageArgs>());
+                var args = data.ToObject<ApiGetStorageArgs>();
                 var res = await App.LocalStorage.GetAsync<string>(args.name);
                 if (!String.IsNullOrEmpty(onSuccess))
                 {

@@ -61,7 +61,7 @@ namespace Velderix.Common.Services
                 {
                     // A stored value that will not deserialize as T returns default(T), the same
                     // as an unknown name.
-                    return await Task.FromResult(JsonConvert.DeserializeObject<T>(value));
+                    return JsonConvert.DeserializeObject<T>(value);
                 }
                 catch (Exception)
                 {

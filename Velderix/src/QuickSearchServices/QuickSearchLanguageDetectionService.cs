@@ -19,7 +19,7 @@ namespace Velderix.QuickSearchServices
         public async Task<string> DetectLanguageAsync(string text)
         {
             var detectResult = await LangDetection.DetectLanguage(text);
-            return detectResult?.ToString().ToLower();
+            return detectResult?.ToLower();
         }
     }
 }
