@@ -150,7 +150,7 @@ namespace Velderix.OfficeAddin.Control {
                     return;
                 if (e.SenderId != 0L && e.SenderId == WMSenderId)
                     return;
-                if (e.MessageId == 1) {
+                if (e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.AUTH) {
                     using (var client = new AuthMmfClient()) {
                         var auth = client.TryGet<AuthData>();
                         if (auth.HasValue) {
@@ -161,10 +161,10 @@ namespace Velderix.OfficeAddin.Control {
                         }
                     }
                 }
-                else if (e.MessageId == 2) {
+                else if (e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.NotifyLogout) {
                     VelderixNotifyLogout();
                 }
-                else if (e.MessageId == 3) {
+                else if (e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.SETTINGS_UPDATED) {
                     using (var client = new AuthMmfClient()) {
                         var settings = client.TryGet<SettingsData>();
                         if (settings.HasValue) {

@@ -475,9 +475,9 @@ namespace Velderix
                      e.SenderId != App.Current.WMSenderId // или от другого экземпляра Velderix
                      ))
                 {
-                    // Message id 4 tells the selection watcher to ignore the next selection
-                    // change.
-                    if (e.MessageId == 4)
+                    // The skip-selection message tells the selection watcher to ignore the next
+                    // selection change.
+                    if (e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.SkipSelection)
                     {
                         _quickSearchModule?.AutomationWatcher?.SkipSelectionChange();
                     }
